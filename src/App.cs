@@ -11,7 +11,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using ZenbeRa.Windows.Localization;
 using ZenbeRa.Windows.Pages;
 using ZenbeRa.Windows.Services;
 using Microsoft.UI;
@@ -117,7 +116,7 @@ public partial class App : Application
         {
             // The startup check only verifies the interface, so the backend is not launched in
             // that mode.
-            _window = new MainWindow(launchBackend: !startupCheck);
+            _window = new MainWindow(startBackend: !startupCheck);
             MainWindow = _window;
             SetWindowIcon(_window);
             _window.Activate();

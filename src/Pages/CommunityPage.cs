@@ -925,7 +925,7 @@ public sealed partial class CommunityPage : Page
             // The proof is obtained before any credentials are sent. If verification fails or
             // expires, the exception reaches the catch and the sign-in call is never made.
             var browserProof = await VerifyAccountInBrowserAsync("login");
-            await _community.SignInAsync(email, password, browserVerificationProof: browserProof);
+            await _community.SignInAsync(email, password, captchaToken: browserProof);
             // The service's session notice takes priority over the generic success text when one
             // is set.
             note.Text = _community.SessionNotice ?? "Signed in successfully.";
@@ -960,7 +960,7 @@ public sealed partial class CommunityPage : Page
             var browserProof = await VerifyAccountInBrowserAsync("signup");
             // True means the account was created and signed in. False means it was created but
             // needs email confirmation, so the dialog stays open with that instruction.
-            if (await _community.SignUpAsync(email, password, username, displayName, browserVerificationProof: browserProof))
+            if (await _community.SignUpAsync(email, password, username, displayName, captchaToken: browserProof))
             {
                 note.Text = _community.SessionNotice ?? "Account created and signed in.";
                 dialog.Hide();
