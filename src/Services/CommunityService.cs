@@ -1102,6 +1102,12 @@ public sealed partial class CommunityService : IDisposable
         /// </summary>
         private string? _code;
 
+        public CommunityRequestException(string message, HttpStatusCode statusCode, string code)
+            : base(message, null, statusCode)
+        {
+            _code = code;
+        }
+
         public bool InvalidRefreshToken
         {
             get
