@@ -5,7 +5,7 @@
 namespace ZenbeRa.Windows.Tests;
 
 /// <summary>A temp folder used as the user's home and local application data for one test.</summary>
-internal sealed class TempUserFolders : IDisposable
+public sealed class TempUserFolders : IDisposable
 {
     private readonly Dictionary<string, string?> _saved = new();
 
@@ -16,6 +16,8 @@ internal sealed class TempUserFolders : IDisposable
         Set("USERPROFILE", Root);
         Set("XDG_DATA_HOME", Path.Combine(Root, "local"));
         Set("LOCALAPPDATA", Path.Combine(Root, "local"));
+        // GetFolderPath gives "" for a folder that does not exist.
+        Directory.CreateDirectory(Path.Combine(Root, "local"));
     }
 
     public string Root { get; }
