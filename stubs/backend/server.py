@@ -369,6 +369,15 @@ def delete_record(rows, key, record_id, body):
     return {"deleted": record_id}
 
 
+def delete_block(block_id, body):
+    reply = delete_record(BLOCKS, "block_id", block_id, body)
+    for block in BLOCKS:
+        block["dependency_block_ids"] = [i for i in block["dependency_block_ids"] if i != block_id]
+        if block.get("parent_block_id") == block_id:
+            block["parent_block_id"] = None
+    return reply
+
+
 def preflight(_query, body):
     missing = [name for name in body.get("tools") or [] if name not in TOOLS]
     if missing:
@@ -450,7 +459,7 @@ PREFIX_ROUTES = {
     ("GET", "chats/"): lambda rest, body: get_chat(rest),
     ("DELETE", "chats/"): delete_chat,
     ("DELETE", "plays/programs/"): lambda rest, body: delete_record(PLAYS, "id", rest, body),
-    ("DELETE", "blocks/"): lambda rest, body: delete_record(BLOCKS, "block_id", rest, body),
+    ("DELETE", "blocks/"): lambda rest, body: delete_block(rest, body),
 }
 
 
