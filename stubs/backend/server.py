@@ -248,7 +248,10 @@ def call_tool(body):
     tool = TOOLS.get(body.get("name"))
     if tool is None:
         return {"error": f"Unknown tool: {body.get('name')}"}
-    return tool(body.get("arguments") or {})
+    try:
+        return tool(body.get("arguments") or {})
+    except ApiError as error:
+        return {"error": str(error)}
 
 
 # ----------------------------------------------------------------------------------------- chats
