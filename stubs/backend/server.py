@@ -8,6 +8,7 @@ that answer into the chat's log record in steps so that a poll sees it grow. Bac
 it like the real backend (RAG_BACKEND_DIR=stubs/backend).
 """
 import argparse
+import base64
 import json
 import re
 import threading
@@ -305,6 +306,38 @@ def chat_turn(body):
         return json.loads(json.dumps(log))
 
 
+def files_state(chat):
+    return {"chat_id": chat["id"], "attachments": chat.setdefault("attachments", []), "folder": chat.get("folder")}
+
+
+def get_files(query, _body):
+    if query.get("chat_id"):
+        chat = find(CHATS, "id", query["chat_id"])
+        if chat is None:
+            raise ApiError(404, "Chat not found.")
+    else:
+        chat = find(CHATS, "id", ACTIVE_CHAT.get(ACTIVE["group"])) or create_chat(ACTIVE["group"])
+    return files_state(chat)
+
+
+def post_files(_query, body):
+    chat = find(CHATS, "id", body.get("chat_id"))
+    if chat is None:
+        raise ApiError(404, "Chat not found.")
+    state = files_state(chat)
+    action = body.get("action")
+    if action == "attach":
+        size = len(base64.b64decode(body.get("content_base64") or ""))
+        state["attachments"].append({"id": new_id(), "name": body.get("name") or "file", "size_bytes": size, "truncated": False})
+    elif action == "detach":
+        chat["attachments"] = [a for a in state["attachments"] if a["id"] != body.get("attachment_id")]
+    elif action == "folder":
+        chat["folder"] = {"path": body["path"], "read_only": bool(body.get("read_only"))} if body.get("path") else None
+    else:
+        raise ApiError(400, f"Unknown action: {action}")
+    return files_state(chat)
+
+
 # ---------------------------------------------------------------------------------------- routes
 def status(_query, _body):
     return {"status": "ok", "version": "stand-in", "database": "memory", "databases": {"memory": "in-process"},
@@ -448,15 +481,28 @@ def save_profile(_query, body):
     return {"profile": profile}
 
 
+def delete_profile(_query, body):
+    profile = find(PROFILES, "id", body.get("id"))
+    if profile is None or profile.get("is_default"):
+        raise ApiError(404 if profile is None else 400, "Only a saved profile can be deleted.")
+    PROFILES.remove(profile)
+    for block in BLOCKS:
+        if block.get("model_profile_id") == profile["id"]:
+            block["model_profile_id"] = DEFAULT_PROFILE["id"]
+    return {"deleted": profile["id"]}
+
+
 ROUTES = {
     ("GET", "status"): status, ("POST", "tools/call"): lambda q, b: call_tool(b),
     ("GET", "chats"): list_chats, ("POST", "chats"): post_chats, ("POST", "chats/select"): select_chat,
     ("POST", "chat"): lambda q, b: chat_turn(b),
+    ("GET", "chat/files"): get_files, ("POST", "chat/files"): post_files,
     ("GET", "plays/programs"): list_plays, ("POST", "plays/programs"): save_play,
     ("POST", "community/import/preflight"): preflight, ("POST", "community/import/script"): import_script,
     ("POST", "group"): switch_group, ("GET", "stacks"): list_stacks,
     ("GET", "block-link-options"): link_options,
     ("GET", "block-model-profiles"): list_profiles, ("POST", "block-model-profiles"): save_profile,
+    ("POST", "block-model-profiles/delete"): delete_profile,
 }
 PREFIX_ROUTES = {
     ("GET", "chats/"): lambda rest, body: get_chat(rest),
