@@ -23,8 +23,6 @@ public sealed class ApiClient
         _http = new HttpClient { BaseAddress = baseAddress, Timeout = Timeout.InfiniteTimeSpan };
     }
 
-    public Uri BaseAddress => _http.BaseAddress!;
-
     public Task<JsonNode> GetAsync(string path, CancellationToken cancellationToken = default) =>
         SendAsync(HttpMethod.Get, path, null, cancellationToken);
 
