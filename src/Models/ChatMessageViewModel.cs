@@ -70,11 +70,12 @@ public sealed class ChatMessageViewModel : INotifyPropertyChanged
         if (ReadString(log, "id") is { Length: > 0 } id) MessageId = id;
         Text = ReadString(log, "final_answer");
         IsStreaming = RunningStatuses.Contains(ReadString(log, "status").ToLowerInvariant());
-        var calls = log["tool_calls"] as JsonArray ?? [];
-        if (calls.Count != ToolCalls.Count)
+        // A call's result may arrive in a later record than the call, so any change rebuilds them.
+        var calls = (log["tool_calls"] as JsonArray ?? []).Select(ToolCallViewModel.FromNode).ToList();
+        if (!calls.SequenceEqual(ToolCalls))
         {
             ToolCalls.Clear();
-            foreach (var call in calls) ToolCalls.Add(ToolCallViewModel.FromNode(call));
+            foreach (var call in calls) ToolCalls.Add(call);
             OnPropertyChanged(nameof(ToolCallsVisibility));
             OnPropertyChanged(nameof(ToolCallsHeader));
         }

@@ -1,13 +1,14 @@
 /*
  * One tool call of an assistant message, shown in the message's tool-call expander: the tool's
- * name, its arguments and its result as indented JSON (a plain string is shown as it is).
+ * name, its arguments and its result as indented JSON (a plain string is shown as it is). Two are
+ * equal when their texts are, so a message can tell when a polled record changed a call.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace ZenbeRa.Windows.Models;
 
-public sealed class ToolCallViewModel
+public sealed record ToolCallViewModel
 {
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 

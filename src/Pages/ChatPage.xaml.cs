@@ -5,10 +5,12 @@
  * first when none is active, and while that post waits a 350 ms timer polls GET chats/{id} and
  * streams the record with the turn's request_id into the assistant message, the same run-and-poll
  * pattern as PlaysPage. After a turn the sidebar is asked to refresh its chat list (the backend may
- * have retitled the chat) and, when the turn saved a Flow, the Flows. The client is captured when
- * the page is made and checked after each await, so replies from a replaced backend are dropped;
- * with no backend the page shows an offline state. The files strip (ChatFilesComposer) sits under
- * the input box and shares the busy state of a turn.
+ * have retitled the chat), the header takes the chat's title as the backend now has it and, when
+ * the turn saved a Flow, the Flows are refreshed. The client is taken when the page is made and
+ * again when the backend turns Running while the page is loaded, and checked after each await, so
+ * replies from a replaced backend are dropped; with no backend the page shows an offline state. A
+ * chat opened while its last turn still runs is polled until that record completes. The files
+ * strip (ChatFilesComposer) sits under the input box and shares the busy state of a turn.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -29,8 +31,8 @@ namespace ZenbeRa.Windows.Pages;
 public sealed partial class ChatPage : Page
 {
     /// <summary>Null while the backend is not running; then the page stays offline.</summary>
-    private readonly ApiClient? _client = App.Backend.Client;
-    private readonly ChatFilesComposer? _composer;
+    private ApiClient? _client;
+    private ChatFilesComposer? _composer;
     private readonly DispatcherTimer _pollTimer = new() { Interval = TimeSpan.FromMilliseconds(350) };
     /// <summary>The chat shown; null until the backend reports an active chat or a send creates one.</summary>
     private string? _chatId;
@@ -51,21 +53,15 @@ public sealed partial class ChatPage : Page
     {
         InitializeComponent();
         _pollTimer.Tick += async (_, _) => await PollTurnAsync();
-        if (_client is null)
-        {
-            EmptyTitle.Text = "Backend offline";
-            EmptyMessage.Text = "Chat needs the local backend. Open Backend setup to install or start it.";
-            InputBox.IsEnabled = false;
-            UpdateSendState();
-        }
-        else
-        {
-            _composer = new ChatFilesComposer(_client, () => _chatId, AdoptChat, busy => { _filesBusy = busy; UpdateSendState(); });
-            ComposerHost.Content = _composer;
-        }
+        _emptyTitle = EmptyTitle.Text;
+        _emptyMessage = EmptyMessage.Text;
+        Connect(ConnectedClient);
         Loaded += async (_, _) =>
         {
             _loaded = true;
+            App.Backend.StateChanged += Backend_StateChanged;
+            // The backend may have started or restarted while the page was away.
+            if (!ReferenceEquals(_client, ConnectedClient) && ConnectedClient is { } client) Connect(client);
             // A draft handed over by "Use in chat" is taken once, then cleared.
             if (WorkspaceNavigation.TakePendingChatDraft() is { } draft)
             {
@@ -78,10 +74,41 @@ public sealed partial class ChatPage : Page
         Unloaded += (_, _) =>
         {
             _loaded = false;
+            App.Backend.StateChanged -= Backend_StateChanged;
             _pollTimer.Stop();
         };
         UpdateEmptyState();
     }
+
+    private static ApiClient? ConnectedClient => App.Backend.State == BackendState.Running ? App.Backend.Client : null;
+    private readonly string _emptyTitle, _emptyMessage;
+
+    /// <summary>
+    /// Takes a backend's client: with none the page shows its offline state, with one it builds
+    /// the files strip for that client and opens the input box.
+    /// </summary>
+    private void Connect(ApiClient? client)
+    {
+        _client = client;
+        _composer = client is null ? null : new ChatFilesComposer(client, () => _chatId, AdoptChat, busy => { _filesBusy = busy; UpdateSendState(); });
+        ComposerHost.Content = _composer;
+        _filesBusy = false;
+        EmptyTitle.Text = client is null ? "Backend offline" : _emptyTitle;
+        EmptyMessage.Text = client is null ? "Chat needs the local backend. Open Backend setup to install or start it." : _emptyMessage;
+        InputBox.IsEnabled = client is not null;
+        UpdateSendState();
+    }
+
+    /// <summary>
+    /// StateChanged may arrive off the UI thread, so the work is queued on the dispatcher. When the
+    /// backend turns Running with a new client, the page takes it and loads the active chat.
+    /// </summary>
+    private void Backend_StateChanged(object? sender, EventArgs e) => DispatcherQueue.TryEnqueue(async () =>
+    {
+        if (!_loaded || ConnectedClient is not { } client || ReferenceEquals(client, _client)) return;
+        Connect(client);
+        if (!_sending) await LoadAsync();
+    });
 
     /// <summary>Reassigns every bubble's brush after a theme change.</summary>
     internal void RefreshMessageThemeBrushes()
@@ -135,10 +162,10 @@ public sealed partial class ChatPage : Page
         var payload = await client.GetAsync("chats/" + Uri.EscapeDataString(chatId));
         if (!IsCurrent(client, version)) return;
         _chatId = chatId;
-        var title = payload["chat"]?["title"] is JsonValue titleValue && titleValue.TryGetValue<string>(out var text) ? text : "";
-        ChatTitle.Text = string.IsNullOrWhiteSpace(title) ? "New chat" : title;
+        ShowTitle(payload);
         Messages.Clear();
-        foreach (var log in (payload["logs"] as JsonArray ?? []).OfType<JsonObject>())
+        var logs = (payload["logs"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        foreach (var log in logs)
         {
             var (user, assistant) = ChatMessageViewModel.FromLog(log);
             AddMessage(user);
@@ -146,7 +173,21 @@ public sealed partial class ChatPage : Page
         }
         UpdateEmptyState();
         ScrollToEnd();
+        // A turn that still runs (sent before the page was opened) is polled until it completes.
+        _pollTimer.Stop();
+        _activeTurn = null;
+        if (logs.Count > 0 && Messages[^1].IsStreaming && logs[^1]["request_id"]?.ToString() is { Length: > 0 } requestId)
+        {
+            _activeTurn = (chatId, requestId, Messages[^1]);
+            _pollTimer.Start();
+        }
         _ = _composer?.ReloadAsync();
+    }
+
+    private void ShowTitle(JsonNode payload)
+    {
+        var title = payload["chat"]?["title"] is JsonValue titleValue && titleValue.TryGetValue<string>(out var text) ? text : "";
+        ChatTitle.Text = string.IsNullOrWhiteSpace(title) ? "New chat" : title;
     }
 
     /// <summary>The files strip created a chat for its files: show that chat.</summary>
@@ -226,6 +267,9 @@ public sealed partial class ChatPage : Page
             }
             assistant.IsStreaming = false;
             ScrollToEnd();
+            // The backend may have retitled the chat with this turn.
+            var chat = await client.GetAsync("chats/" + Uri.EscapeDataString(chatId));
+            if (_loaded && ReferenceEquals(client, _client) && chatId == _chatId) ShowTitle(chat);
             WorkspaceNavigation.RequestChatListRefresh();
             if (result["flow_model"]?["flow_id"] is JsonValue flow && flow.TryGetValue<string>(out var flowId) && flowId.Length > 0)
                 WorkspaceNavigation.RequestFlowsRefresh();
@@ -265,7 +309,13 @@ public sealed partial class ChatPage : Page
                 .LastOrDefault(record => record["request_id"]?.ToString() == turn.RequestId);
             if (log is null) return;
             turn.Assistant.ApplyLog(log);
-            turn.Assistant.IsStreaming = true;
+            // A turn of this page streams until its post returns; a resumed one ends with its record.
+            if (_sending) turn.Assistant.IsStreaming = true;
+            else if (!turn.Assistant.IsStreaming)
+            {
+                _activeTurn = null;
+                _pollTimer.Stop();
+            }
             ScrollToEnd();
         }
         catch (Exception ex) when (!CrashGuard.IsFatal(ex)) { }

@@ -1,6 +1,7 @@
 /*
- * Checks the update feed for a newer release of the app. The feed is JSON {version, url}; its
- * version is compared with this assembly's. An interactive check (Settings) reports every outcome
+ * Checks the update feed for a newer release of the app. The feed is JSON {version, url}, read
+ * from RAG_UPDATE_FEED when that environment variable is set (a local feed), else from the release
+ * site; its version is compared with this assembly's. An interactive check (Settings) reports every outcome
  * in a dialog; the start-up check shows a dialog only when a newer version exists and never
  * throws. Accepting the dialog opens the release's download address in the browser.
  */
@@ -14,7 +15,21 @@ namespace ZenbeRa.Windows.Services;
 
 public static class AppUpdater
 {
-    internal static readonly Uri FeedUri = new("https://community-site.example/releases/windows/latest.json");
+    internal static Uri FeedUri => new(Environment.GetEnvironmentVariable("RAG_UPDATE_FEED") is { Length: > 0 } feed
+        ? feed : "https://community-site.example/releases/windows/latest.json");
+
+    /// <summary>
+    /// Reads the feed and compares its version with current: the download address is set only when
+    /// the feed names a newer version with an https address. A feed without a valid version throws.
+    /// </summary>
+    internal static async Task<(Version Latest, Uri? Download)> ReadFeedAsync(HttpClient http, Version current)
+    {
+        var feed = await http.GetFromJsonAsync<JsonObject>(FeedUri) ?? [];
+        if (!Version.TryParse(feed["version"]?.GetValue<string>()?.TrimStart('v', 'V'), out var latest))
+            throw new InvalidOperationException("The update feed has no valid version.");
+        return latest > current && Uri.TryCreate(feed["url"]?.GetValue<string>(), UriKind.Absolute, out var url) && url.Scheme == Uri.UriSchemeHttps
+            ? (latest, url) : (latest, null);
+    }
 
     public static async Task CheckAsync(XamlRoot xamlRoot, bool interactive)
     {
@@ -23,13 +38,10 @@ public static class AppUpdater
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            var feed = await http.GetFromJsonAsync<JsonObject>(FeedUri) ?? [];
             var current = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0);
-            if (!Version.TryParse(feed["version"]?.GetValue<string>()?.TrimStart('v', 'V'), out var latest))
-                throw new InvalidOperationException("The update feed has no valid version.");
-            if (latest > current && Uri.TryCreate(feed["url"]?.GetValue<string>(), UriKind.Absolute, out var url) && url.Scheme == Uri.UriSchemeHttps)
+            (var latest, download) = await ReadFeedAsync(http, current);
+            if (download is not null)
             {
-                download = url;
                 title = "Update available";
                 message = $"ZenbeRa {latest} is available (you have {current}). Download it now?";
             }

@@ -16,7 +16,7 @@ internal static class WindowsCredentialStore
     private const int CredPersistLocalMachine = 2;
     private const int ErrorNotFound = 1168;
 
-    /// <summary>False when no credential has that target; the secret is read as UTF-16 text.</summary>
+    /// <summary>False when no credential has that target; the secret is read as UTF-8 text.</summary>
     public static bool TryRead(string target, out string? userName, out string? secret)
     {
         userName = null;
@@ -33,7 +33,7 @@ internal static class WindowsCredentialStore
             userName = credential.UserName;
             secret = credential.CredentialBlobSize == 0
                 ? string.Empty
-                : Marshal.PtrToStringUni(credential.CredentialBlob, credential.CredentialBlobSize / 2);
+                : Marshal.PtrToStringUTF8(credential.CredentialBlob, credential.CredentialBlobSize);
             return true;
         }
         finally
@@ -42,9 +42,10 @@ internal static class WindowsCredentialStore
         }
     }
 
+    /// <summary>The secret is stored as UTF-8, which keeps a session of tokens under the 2,560-byte cap of a blob.</summary>
     public static void Write(string target, string userName, string secret)
     {
-        var blob = Encoding.Unicode.GetBytes(secret);
+        var blob = Encoding.UTF8.GetBytes(secret);
         var blobPointer = Marshal.AllocHGlobal(Math.Max(blob.Length, 1));
         try
         {

@@ -24,7 +24,8 @@ public static class WorkspaceTools
         client.PostAsync("tools/call", new { name = tool, arguments }, cancellationToken);
 
     /// <summary>
-    /// The last RAG_DEFAULT_GROUP line of %USERPROFILE%\.rag-terminal\.env wins; a double-quoted
+    /// The first RAG_DEFAULT_GROUP line of %USERPROFILE%\.rag-terminal\.env wins, the line that
+    /// MainWindow.PersistDefaultGroup rewrites; a double-quoted
     /// value is a JSON string. No file, no line or a blank value gives "main".
     /// </summary>
     internal static string ReadConfiguredGroup()
@@ -46,6 +47,7 @@ public static class WorkspaceTools
                         catch (JsonException) { value = value[1..^1]; }
                     }
                     group = value.Trim();
+                    break;
                 }
             }
         }

@@ -387,7 +387,9 @@ public sealed class CommunityStandIn : HttpMessageHandler
                 stream.CopyTo(buffer);
                 var hash = Convert.ToHexString(SHA256.HashData(buffer.ToArray())).ToLowerInvariant();
                 hashes[entry.FullName] = hash;
-                files.Add(new JsonObject { ["path"] = entry.FullName, ["size_bytes"] = buffer.Length, ["sha256"] = hash });
+                var records = entry.FullName.EndsWith(".jsonl", StringComparison.Ordinal)
+                    ? Encoding.UTF8.GetString(buffer.ToArray()).Split('\n').Count(line => line.Trim().Length > 0) : 0;
+                files.Add(new JsonObject { ["path"] = entry.FullName, ["size_bytes"] = buffer.Length, ["sha256"] = hash, ["records"] = records });
                 if (entry.FullName == "manifest.json") manifest = JsonNode.Parse(buffer.ToArray()) as JsonObject;
             }
         }
@@ -405,7 +407,19 @@ public sealed class CommunityStandIn : HttpMessageHandler
         var kinds = new[] { ("knowledge/", "knowledge"), ("flows/", "flow"), ("blocks/", "block"), ("scripts/", "script"), ("plays/", "play") };
         upload["artifact_type"] = kinds.FirstOrDefault(kind => hashes.Keys.Any(path => path.StartsWith(kind.Item1, StringComparison.Ordinal))).Item2 ?? "knowledge";
         upload["status"] = "validated";
-        return new JsonObject { ["ok"] = true, ["upload_id"] = Text(upload, "id"), ["status"] = "validated", ["artifact_type"] = Text(upload, "artifact_type"), ["files"] = files };
+        upload["sha256"] = Convert.ToHexString(SHA256.HashData(_objects["community-staging/" + Text(upload, "storage_path")])).ToLowerInvariant();
+        upload["discovered_files"] = files;
+        var listed = (manifest["files"] as JsonArray ?? []).Select(file => Text(file, "path")).ToHashSet();
+        var preview = new JsonObject
+        {
+            ["file_count"] = files.Count,
+            ["jsonl_record_count"] = files.Sum(file => file!["records"]!.GetValue<int>()),
+            ["expanded_size_bytes"] = files.Sum(file => file!["size_bytes"]!.GetValue<long>()),
+            ["package_sha256"] = Text(upload, "sha256"),
+            ["warnings"] = new JsonArray(hashes.Keys.Where(path => path != "manifest.json" && !listed.Contains(path))
+                .Select(path => (JsonNode)(path + " is not listed in the manifest.")).ToArray()),
+        };
+        return new JsonObject { ["ok"] = true, ["upload"] = upload.DeepClone(), ["preview"] = preview };
     }
 
     private static JsonObject Reject(JsonObject upload, string error)

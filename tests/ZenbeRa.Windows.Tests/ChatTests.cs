@@ -35,17 +35,21 @@ public class ChatMessageTests
     [Fact]
     public void ARunningRecordStreamsTheAnswerSoFar()
     {
-        var log = JsonNode.Parse("""{"id": "log-2", "prompt": "Hi", "status": "running", "final_answer": "Hel", "tool_calls": []}""")!.AsObject();
+        var log = JsonNode.Parse("""{"id": "log-2", "prompt": "Hi", "status": "running", "final_answer": "Hel", "tool_calls": [{"name": "get_episodes"}]}""")!.AsObject();
         var (_, assistant) = ChatMessageViewModel.FromLog(log);
         Assert.True(assistant.IsStreaming);
         Assert.Equal("Hel", assistant.Text);
+        Assert.Equal("", Assert.Single(assistant.ToolCalls).Result);
 
         var changed = new List<string?>();
         assistant.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         log["final_answer"] = "Hello there";
         log["status"] = "completed";
+        // The backend records a call before its result; the result arrives in a later record.
+        log["tool_calls"]![0]!["result"] = "2 episodes";
         assistant.ApplyLog(log);
         Assert.Equal(("Hello there", false), (assistant.Text, assistant.IsStreaming));
+        Assert.Equal("2 episodes", Assert.Single(assistant.ToolCalls).Result);
         Assert.Contains(nameof(ChatMessageViewModel.Text), changed);
         Assert.Contains(nameof(ChatMessageViewModel.IsStreaming), changed);
     }

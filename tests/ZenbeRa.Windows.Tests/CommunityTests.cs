@@ -18,8 +18,6 @@ public class CommunityServiceTests
         Assert.True(await service.SignUpAsync("Ada@Example.com", Password, "ada", "Ada Lovelace"));
         Assert.True(service.IsSignedIn);
         Assert.Equal("ada@example.com", service.Email);
-        // There is no Windows credential store here: the session is kept for this launch only.
-        Assert.Contains("could not persist the session", service.SessionNotice);
         var userId = service.UserId;
 
         await service.SignOutAsync();
@@ -105,8 +103,16 @@ public class CommunityServiceTests
         await author.SignUpAsync("dee@example.com", Password, "dee", "Dee");
         var package = TestPacks.FlowPack();
         var validation = await author.UploadAndValidatePackageAsync(package, "review.pack", "Weekly review", "weekly-review", "A weekly routine", "MIT", [" Ops", "ops", ""]);
-        var uploadId = validation["upload_id"]!.GetValue<string>();
-        Assert.Equal(["flows/flows.jsonl", "manifest.json"], validation["files"]!.AsArray().Select(file => file!["path"]!.GetValue<string>()).Order());
+        // The fields the share review dialog reads.
+        var upload = validation["upload"]!;
+        var uploadId = upload["id"]!.GetValue<string>();
+        var packageSha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(package)).ToLowerInvariant();
+        Assert.Equal(("Weekly review", packageSha), (upload["title"]!.GetValue<string>(), upload["sha256"]!.GetValue<string>()));
+        Assert.Equal(["flows/flows.jsonl", "manifest.json"], upload["discovered_files"]!.AsArray().Select(file => file!["path"]!.GetValue<string>()).Order());
+        var preview = validation["preview"]!;
+        Assert.Equal((2, 1, packageSha), (preview["file_count"]!.GetValue<int>(), preview["jsonl_record_count"]!.GetValue<int>(), preview["package_sha256"]!.GetValue<string>()));
+        Assert.True(preview["expanded_size_bytes"]!.GetValue<long>() > 0);
+        Assert.Empty(preview["warnings"]!.AsArray());
         Assert.Equal("pending_review", (await author.SubmitForReviewAsync(uploadId, rightsAttested: true))["status"]!.GetValue<string>());
         await Assert.ThrowsAsync<InvalidOperationException>(() => author.LoadModerationQueueAsync());
 
@@ -116,7 +122,8 @@ public class CommunityServiceTests
         await moderator.SignInAsync("mod@example.com", Password);
         Assert.True(moderator.IsModerator);
         var queued = Assert.Single(await moderator.LoadModerationQueueAsync());
-        Assert.Equal(uploadId, queued["id"]!.GetValue<string>());
+        Assert.Equal((uploadId, packageSha), (queued["id"]!.GetValue<string>(), queued["sha256"]!.GetValue<string>()));
+        Assert.Equal(2, queued["discovered_files"]!.AsArray().Count);
         await Assert.ThrowsAsync<InvalidOperationException>(() => moderator.DecideReviewAsync(uploadId, "reject", " no "));
         await moderator.DecideReviewAsync(uploadId, "approve");
 
