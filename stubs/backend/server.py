@@ -1,20 +1,29 @@
 """Stand-in for the ZenbeRa Python backend, which cannot be had here.
 
 A small HTTP server on 127.0.0.1:<--port>, Python 3 standard library only, with all state in memory.
-It serves the endpoints the Windows app calls on this machine (status, workspace tools, Plays,
-Blocks, chats, stacks, Community import) and computes every reply from what was stored. It is not a
-model: a chat turn answers from the stored memories that match the message's words, and streams
-that answer into the chat's log record in steps so that a poll sees it grow. BackendManager starts
-it like the real backend (RAG_BACKEND_DIR=stubs/backend).
+It serves the endpoints the Windows app calls on this machine (status, workspace tools, Scripts,
+Plays, Cron jobs, Blocks, chats, stacks, Community import) and computes every reply from what was
+stored or run. It is not a model: a chat turn answers from the stored memories that match the
+message's words, and streams that answer into the chat's log record in steps so that a poll sees it
+grow. Scripts run for real as subprocesses; a Play runs only the lines the app itself writes
+(output.show and listen), and a scheduler thread starts due cron jobs. BackendManager starts it like
+the real backend (RAG_BACKEND_DIR=stubs/backend).
 """
 import argparse
+import ast
 import base64
 import json
+import os
 import re
+import shlex
+import subprocess
+import sys
+import tempfile
 import threading
 import time
 import uuid
-from datetime import datetime, timezone
+import zoneinfo
+from datetime import datetime, timedelta, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlparse
 
@@ -22,6 +31,9 @@ LOCK = threading.RLock()
 ACTIVE = {"group": "main"}
 GROUPS = {"main"}
 MEMORIES, FLOWS, BLOCKS, SCRIPTS, PLAYS, SPACES, CHATS = [], [], [], [], [], [], []
+CRON_JOBS, CRON_RUNS = [], []
+RUNS = {}  # run_id -> {"stop": Event, "process": Popen or None} while a Script, Play or cron run goes on
+PLAY_RUNS = {}  # run_id -> {"run_id", "status", "trace"}: the live trace of a Play run
 ACTIVE_CHAT = {}
 DEFAULT_PROFILE = {"id": "default", "name": "Default (Chat Model)", "is_default": True}
 PROFILES = [DEFAULT_PROFILE]
@@ -202,6 +214,25 @@ def delete_script(args):
     return {"message": "Script deleted."}
 
 
+def create_script(args):
+    return new_script(args, enabled=True)
+
+
+def update_script(args):
+    script = find(SCRIPTS, "script_id", args.get("script_id"), group_of(args))
+    if script is None:
+        return {"error": "Script not found."}
+    if "name" in args and not (args.get("name") or "").strip():
+        return {"error": "A Script needs a name."}
+    for key in ("name", "description", "code", "run_command"):
+        if args.get(key) is not None:
+            script[key] = args[key]
+    if args.get("timeout") is not None:
+        script["timeout"] = int(args["timeout"])
+    script["updated_at"] = now()
+    return {"script_id": script["script_id"], "script": {k: v for k, v in script.items() if k != "code"}}
+
+
 def set_script_enabled(args):
     script = find(SCRIPTS, "script_id", args.get("script_id"), group_of(args))
     if script is None:
@@ -242,7 +273,8 @@ def search_nodes(args):
 
 TOOLS = {f.__name__: f for f in (get_episodes, add_memory, update_memory, delete_episode, list_flows, save_flow,
                                  delete_flow, list_blocks, create_block, update_block, list_scripts, read_script,
-                                 delete_script, set_script_enabled, list_spaces, search_nodes, search_memory_facts)}
+                                 create_script, update_script, delete_script, set_script_enabled, list_spaces,
+                                 search_nodes, search_memory_facts)}
 
 
 def call_tool(body):
@@ -338,6 +370,416 @@ def post_files(_query, body):
     return files_state(chat)
 
 
+# ------------------------------------------------------------------------------ scripts and plays
+SUFFIXES = {"python": ".py", "python3": ".py", "py": ".py", "node": ".js", "bash": ".sh", "sh": ".sh",
+            "pwsh": ".ps1", "powershell": ".ps1", "cmd": ".cmd"}
+
+
+def start_run(run_id):
+    with LOCK:
+        if run_id in RUNS:
+            raise ApiError(409, "A run with this id is already going on.")
+        RUNS[run_id] = run = {"stop": threading.Event(), "process": None}
+        return run
+
+
+def stop_run(run_id):
+    with LOCK:
+        run = RUNS.get(run_id)
+        if run is None:
+            return False
+        run["stop"].set()
+        if run["process"] is not None and run["process"].poll() is None:
+            run["process"].kill()
+        return True
+
+
+def run_script(script, args, run, events=True):
+    """Runs a Script's stored code for real: the code goes to a temp file, run_command runs with
+    {script_path} replaced (a leading python is this interpreter) and the args, within the Script's
+    timeout. Called outside LOCK; a finished run fires the event jobs that listen to the Script."""
+    started = time.monotonic()
+    reply = {"ok": False, "cancelled": False, "return_code": -1, "stdout": "", "stderr": ""}
+    if not script.get("enabled", True):
+        reply["error"] = "The Script is disabled."
+    else:
+        parts = shlex.split(script.get("run_command") or "python {script_path}", posix=os.name != "nt")
+        with tempfile.TemporaryDirectory() as folder:
+            path = os.path.join(folder, "script" + SUFFIXES.get(os.path.basename(parts[0]).lower() if parts else "", ".txt"))
+            with open(path, "w", encoding="utf-8") as file:
+                file.write(script.get("code") or "")
+            command = [part.replace("{script_path}", path) for part in parts] + [str(a) for a in args or []]
+            if parts and parts[0].lower() in ("python", "python3", "py"):
+                command[0] = sys.executable
+            try:
+                process = subprocess.Popen(command, cwd=folder, stdout=subprocess.PIPE, stderr=subprocess.PIPE,
+                                           stdin=subprocess.DEVNULL, text=True, encoding="utf-8", errors="replace")
+            except OSError as error:
+                reply["error"] = f"The run command could not start: {error}"
+            else:
+                with LOCK:
+                    run["process"] = process
+                    if run["stop"].is_set():
+                        process.kill()
+                try:
+                    reply["stdout"], reply["stderr"] = process.communicate(timeout=int(script.get("timeout") or 30))
+                except subprocess.TimeoutExpired:
+                    process.kill()
+                    reply["stdout"], reply["stderr"] = process.communicate()
+                    reply["error"] = f"The Script timed out after {script.get('timeout')} s."
+                reply["return_code"] = process.returncode
+                reply["cancelled"] = run["stop"].is_set()
+                reply["ok"] = process.returncode == 0 and not reply["cancelled"] and "error" not in reply
+                if reply["cancelled"]:
+                    reply["error"] = "The run was stopped."
+                elif not reply["ok"] and "error" not in reply:
+                    reply["error"] = f"The Script exited with code {process.returncode}."
+    reply["elapsed_seconds"] = round(time.monotonic() - started, 3)
+    if events and not reply["cancelled"] and "disabled" not in reply.get("error", ""):
+        script_event(script, reply)
+    return reply
+
+
+def post_script_run(_query, body):
+    with LOCK:
+        script = find(SCRIPTS, "script_id", body.get("script_id"), group_of(body))
+        if script is None:
+            raise ApiError(404, "Script not found.")
+        script = dict(script)
+    run_id = body.get("run_id") or new_id()
+    run = start_run(run_id)
+    try:
+        return run_script(script, body.get("args") or [], run)
+    finally:
+        with LOCK:
+            RUNS.pop(run_id, None)
+
+
+def listened_script(source):
+    """The Script id of a Play whose first line is name = listen("<script_id>"), else None."""
+    lines = [line.strip() for line in (source or "").splitlines() if line.strip() and not line.strip().startswith("#")]
+    match = re.fullmatch(r"\w+\s*=\s*listen\((.*)\)", lines[0]) if lines else None
+    try:
+        value = ast.literal_eval(match.group(1)) if match else None
+    except (ValueError, SyntaxError):
+        return None
+    return value if isinstance(value, str) else None
+
+
+def run_play(code, group, run_id, run, timeout=300, event=None):
+    """Runs the forms of a Play that the app writes, line by line: output.show(<string literal>) and
+    name = listen("<script_id>"), which runs that Script (an event run takes the Script run that
+    triggered it for its first listen line instead). Any other line ends the run with an error step."""
+    started = time.monotonic()
+    trace, output, error, cancelled, steps = [], [], None, False, 0
+    with LOCK:
+        PLAY_RUNS[run_id] = {"run_id": run_id, "group_id": group, "status": "running", "trace": trace}
+    for number, line in enumerate((code or "").splitlines(), 1):
+        text = line.strip()
+        if not text or text.startswith("#"):
+            continue
+        if run["stop"].is_set():
+            cancelled = True
+            break
+        if time.monotonic() - started > timeout:
+            error = f"The Play timed out after {timeout} s."
+            break
+        step = {"title": f"Line {number}: {text[:80]}", "status": "running", "elapsed_seconds": 0}
+        with LOCK:
+            trace.append(step)
+        step_started = time.monotonic()
+        show = re.fullmatch(r"output\.show\((.*)\)", text)
+        listen = re.fullmatch(r"\w+\s*=\s*listen\((.*)\)", text)
+        try:
+            value = ast.literal_eval((show or listen).group(1)) if show or listen else None
+        except (ValueError, SyntaxError):
+            value = None
+        result = {"status": "completed"}
+        if show and isinstance(value, str):
+            output.append(value)
+            result["output"] = value
+        elif listen and isinstance(value, str):
+            if event is not None and event[0] == value:
+                reply, event = event[1], None
+            else:
+                with LOCK:
+                    script = find(SCRIPTS, "script_id", value, group)
+                    script = dict(script) if script else None
+                reply = run_script(script, [], run, events=event is None) if script else {"ok": False, "error": f"Script {value} not found."}
+            if reply.get("ok"):
+                result["output"] = reply.get("stdout", "")
+            else:
+                result.update(status="cancelled" if reply.get("cancelled") else "failed", error=reply.get("error", ""))
+        else:
+            result.update(status="failed", error=f"The backend stand-in does not run this line: {text}")
+        with LOCK:
+            step.update(result, elapsed_seconds=round(time.monotonic() - step_started, 3))
+        steps += 1
+        if result["status"] != "completed":
+            cancelled = result["status"] == "cancelled"
+            error = None if cancelled else result["error"]
+            break
+    reply = {"ok": error is None and not cancelled, "cancelled": cancelled,
+             "elapsed_seconds": round(time.monotonic() - started, 3), "steps": steps,
+             "output": "\n".join(output), "trace": trace}
+    if error:
+        reply["error"] = error
+    with LOCK:
+        PLAY_RUNS[run_id]["status"] = "cancelled" if cancelled else "completed" if reply["ok"] else "failed"
+    return json.loads(json.dumps(reply))
+
+
+def post_play_run(_query, body):
+    group = group_of(body)
+    run_id = body.get("run_id") or new_id()
+    run = start_run(run_id)
+    try:
+        return run_play(body.get("code"), group, run_id, run, int(body.get("timeout_seconds") or 300))
+    finally:
+        with LOCK:
+            RUNS.pop(run_id, None)
+
+
+def get_play_run(query, _body, run_id):
+    record = PLAY_RUNS.get(run_id)
+    if record is None or record["group_id"] != (query.get("group_id") or record["group_id"]):
+        raise ApiError(404, "No such Play run.")
+    return record
+
+
+# ------------------------------------------------------------------------------------- cron jobs
+FIELD_RANGES = ((0, 59), (0, 23), (1, 31), (1, 12), (0, 7))
+
+
+def cron_fields(expression):
+    """The five fields of a cron expression (minute hour day month weekday) as sets of numbers;
+    each field takes *, numbers, a-b ranges, /steps and comma lists. Sunday is 0 or 7."""
+    parts = (expression or "").split()
+    if len(parts) != 5:
+        raise ApiError(400, "A cron schedule needs five fields: minute hour day month weekday.")
+    fields = []
+    for part, (low, high) in zip(parts, FIELD_RANGES):
+        values = set()
+        for item in part.split(","):
+            match = re.fullmatch(r"(\*|(\d+)(?:-(\d+))?)(?:/(\d+))?", item)
+            if not match:
+                raise ApiError(400, f"Cannot read the cron field '{part}'.")
+            start, end = (low, high) if match.group(1) == "*" else (int(match.group(2)), int(match.group(3) or match.group(2)))
+            step = int(match.group(4) or 1)
+            if match.group(4) and not match.group(3) and match.group(1) != "*":
+                end = high
+            if not low <= start <= end <= high or step < 1:
+                raise ApiError(400, f"The cron field '{part}' is out of range {low}-{high}.")
+            values.update(range(start, end + 1, step))
+        fields.append(values)
+    fields[4] = {day % 7 for day in fields[4]}
+    return fields, parts[2] != "*", parts[4] != "*"
+
+
+def job_zone(job):
+    """The job's time zone; where the zone data is missing (Windows without tzdata) UTC stands in."""
+    try:
+        return zoneinfo.ZoneInfo(job.get("timezone") or "UTC"), ""
+    except (zoneinfo.ZoneInfoNotFoundError, ValueError):
+        if zoneinfo.available_timezones():
+            raise ApiError(400, f"Unknown time zone: {job.get('timezone')}")
+        return timezone.utc, f"No time zone data for {job.get('timezone')}: the schedule runs in UTC"
+
+
+def next_run(job, after):
+    """The first minute after `after` that the job's cron expression matches, in its time zone."""
+    (minutes, hours, days, months, weekdays), day_set, weekday_set = cron_fields(job["cron_expression"])
+    zone, _ = job_zone(job)
+    local = after.astimezone(zone)
+    for offset in range(0, 366 * 5):
+        day = (local + timedelta(days=offset)).date()
+        day_match = day.day in days, (day.weekday() + 1) % 7 in weekdays
+        if day.month not in months or not (any(day_match) if day_set and weekday_set else all(day_match)):
+            continue
+        for hour in sorted(hours):
+            for minute in sorted(minutes):
+                moment = datetime(day.year, day.month, day.day, hour, minute, tzinfo=zone)
+                if moment > local:
+                    return moment
+    return None
+
+
+def schedule(job):
+    job.pop("due_at", None)
+    if job["enabled"] and job["trigger_mode"] == "schedule":
+        moment = next_run(job, datetime.now(timezone.utc))
+        if moment is not None:
+            job["due_at"] = moment.isoformat()
+
+
+def target_of(job):
+    rows, key = (SCRIPTS, "script_id") if job["target_type"] == "script" else (PLAYS, "id")
+    return find(rows, key, job["target_id"], job["group_id"])
+
+
+def job_row(job):
+    target = target_of(job)
+    listening = job["enabled"] and job["trigger_mode"] == "event"
+    running = bool(job.get("active_run_id"))
+    _, zone_note = job_zone(job)
+    return {**{k: v for k, v in job.items() if k != "due_at"}, "target_name": (target or {}).get("name", ""),
+            "next_run_at": job.get("due_at", ""), "is_running": running,
+            "listener": {"status": "listening" if listening else "stopped"},
+            "progress_label": ("Stopping…" if job.get("is_stopping") else "Running…") if running else zone_note}
+
+
+def read_job(body):
+    job = {"name": (body.get("name") or "").strip(), "target_type": body.get("target_type") or "script",
+           "target_id": body.get("target_id") or "", "trigger_mode": body.get("trigger_mode") or "schedule",
+           "keep_active": bool(body.get("keep_active")), "cron_expression": (body.get("cron_expression") or "").strip(),
+           "timezone": (body.get("timezone") or "UTC").strip(), "enabled": bool(body.get("enabled", True)),
+           "args": [str(a) for a in body.get("args") or []], "group_id": group_of(body)}
+    if not job["name"]:
+        raise ApiError(400, "A cron job needs a name.")
+    if job["target_type"] not in ("script", "ragscript"):
+        raise ApiError(400, "The target must be a Script or a Play.")
+    target = target_of(job)
+    if target is None:
+        raise ApiError(404, "The job's Script or Play does not exist in this stack.")
+    if job["trigger_mode"] == "event":
+        if job["target_type"] != "ragscript" or listened_script(target.get("source")) is None:
+            raise ApiError(400, "An event job needs a Play whose first line listens to a Script.")
+    else:
+        job["trigger_mode"] = "schedule"
+        cron_fields(job["cron_expression"])
+    job_zone(job)
+    return job
+
+
+def find_job(job_id, group):
+    job = find(CRON_JOBS, "job_id", job_id, group)
+    if job is None:
+        raise ApiError(404, "Cron job not found.")
+    return job
+
+
+def list_jobs(query, _body):
+    return {"jobs": [job_row(j) for j in in_group(CRON_JOBS, query.get("group_id") or ACTIVE["group"])]}
+
+
+def save_job(_query, body, job_id=None):
+    values = read_job(body)
+    if job_id:
+        job = find_job(job_id, values["group_id"])
+        job.update(values, updated_at=now())
+    else:
+        job = {"job_id": new_id(), **values, "last_status": "Never run", "last_run_at": "", "active_run_id": "",
+               "is_stopping": False, "created_at": now()}
+        CRON_JOBS.append(job)
+    schedule(job)
+    return {"job": job_row(job)}
+
+
+def set_job_enabled(_query, body, job_id):
+    job = find_job(job_id, group_of(body))
+    job["enabled"] = bool(body.get("enabled"))
+    schedule(job)
+    return {"job": job_row(job)}
+
+
+def delete_job(_query, body, job_id):
+    job = find_job(job_id, group_of(body))
+    CRON_JOBS.remove(job)
+    stop_run(job.get("active_run_id") or "")
+    return {"deleted": job_id}
+
+
+def run_job(job_id, group, run_id, trigger, event=None):
+    """One run of a cron job through the Script and Play runners, recorded in the run history.
+    Called outside LOCK; it blocks until the run ends."""
+    with LOCK:
+        job = find_job(job_id, group)
+        if job.get("active_run_id"):
+            raise ApiError(409, "The job is already running.")
+        target = target_of(job)
+        if target is None:
+            raise ApiError(404, "The job's Script or Play no longer exists.")
+        run = start_run(run_id)
+        record = {"run_id": run_id, "job_id": job_id, "group_id": group, "trigger_source": trigger,
+                  "started_at": now(), "completed_at": None, "status": "running", "output": "", "error": "", "result": None}
+        CRON_RUNS.append(record)
+        job.update(active_run_id=run_id, is_stopping=False, last_run_at=record["started_at"])
+        target, args = dict(target), list(job["args"])
+    try:
+        if job["target_type"] == "script":
+            result = run_script(target, args, run)
+            output, error = result["stdout"], "\n".join(t for t in (result.get("error"), result["stderr"]) if t)
+        else:
+            result = run_play(target.get("source"), group, run_id, run, event=event)
+            output, error = result["output"], result.get("error", "")
+    finally:
+        with LOCK:
+            RUNS.pop(run_id, None)
+    with LOCK:
+        status = "cancelled" if result.get("cancelled") else "completed" if result.get("ok") else "failed"
+        record.update(status=status, completed_at=now(), output=output, error=error, result=result)
+        job.update(active_run_id="", is_stopping=False, last_status=status)
+        if job in CRON_JOBS:
+            schedule(job)
+        return json.loads(json.dumps(record))
+
+
+def post_job_run(_query, body, job_id):
+    return run_job(job_id, group_of(body), body.get("run_id") or new_id(), "manual")
+
+
+def stop_job(_query, body, job_id):
+    job = find_job(job_id, group_of(body))
+    run_id = body.get("run_id") or job.get("active_run_id")
+    stopping = bool(run_id) and run_id == job.get("active_run_id") and stop_run(run_id)
+    job["is_stopping"] = job.get("is_stopping") or stopping
+    return {"stopping": stopping}
+
+
+def run_rows(query, job_id=None):
+    """The stack's cron runs, newest first; a run of a deleted job has no job_name."""
+    jobs = {j["job_id"]: j["name"] for j in CRON_JOBS}
+    return [{**r, **({"job_name": jobs[r["job_id"]]} if r["job_id"] in jobs else {})} for r in reversed(CRON_RUNS)
+            if r["group_id"] == (query.get("group_id") or ACTIVE["group"]) and job_id in (None, r["job_id"])]
+
+
+def get_cron_run(query, _body, run_id):
+    rows = [r for r in run_rows(query) if r["run_id"] == run_id]
+    if not rows:
+        raise ApiError(404, "Cron run not found.")
+    return {"run": rows[0]}
+
+
+def script_event(script, reply):
+    """A finished Script run starts each enabled event job whose Play listens to that Script."""
+    with LOCK:
+        jobs = [j for j in CRON_JOBS if j["enabled"] and j["trigger_mode"] == "event" and not j.get("active_run_id")
+                and listened_script((target_of(j) or {}).get("source")) == script["script_id"]]
+    for job in jobs:
+        threading.Thread(target=background_run, args=(job, "event", (script["script_id"], reply)), daemon=True).start()
+
+
+def background_run(job, trigger, event=None):
+    try:
+        run_job(job["job_id"], job["group_id"], new_id(), trigger, event)
+    except ApiError as error:
+        print(f"Cron job {job['job_id']} did not run: {error}", flush=True)
+
+
+def scheduler():
+    """Starts each enabled schedule-mode job whose next run is due."""
+    while True:
+        time.sleep(1)
+        with LOCK:
+            moment = datetime.now(timezone.utc)
+            due = [j for j in CRON_JOBS if j.get("due_at") and datetime.fromisoformat(j["due_at"]) <= moment
+                   and not j.get("active_run_id")]
+            for job in due:
+                schedule(job)
+        for job in due:
+            threading.Thread(target=background_run, args=(job, "schedule"), daemon=True).start()
+
+
 # ---------------------------------------------------------------------------------------- routes
 def status(_query, _body):
     return {"status": "ok", "version": "stand-in", "database": "memory", "databases": {"memory": "in-process"},
@@ -385,11 +827,13 @@ def list_plays(query, _body):
     return {"programs": page(in_group(PLAYS, query.get("group_id") or ACTIVE["group"]), query)}
 
 
-def save_play(_query, body):
+def save_play(_query, body, program_id=None):
     group = group_of(body)
     if not (body.get("name") or "").strip():
         raise ApiError(400, "A Play needs a name.")
-    program = find(PLAYS, "id", body.get("id"), group) if body.get("id") else None
+    program = find(PLAYS, "id", program_id, group) if program_id else None
+    if program_id and program is None:
+        raise ApiError(404, "Play not found.")
     if program is None:
         program = {"id": new_id(), "group_id": group}
         PLAYS.append(program)
@@ -422,11 +866,16 @@ def preflight(_query, body):
 
 
 def import_script(_query, body):
+    return new_script(body, enabled=False)
+
+
+def new_script(body, enabled):
+    """A Script made in the app starts enabled; one imported from a Community pack starts disabled."""
     if not (body.get("name") or "").strip():
         return {"error": "A Script needs a name."}
     script = {"script_id": new_id(), "name": body["name"], "description": body.get("description") or "",
               "code": body.get("code") or "", "run_command": body.get("run_command") or "python {script_path}",
-              "timeout": int(body.get("timeout") or 30), "enabled": False, "group_id": group_of(body),
+              "timeout": int(body.get("timeout") or 30), "enabled": enabled, "group_id": group_of(body),
               "updated_at": now()}
     SCRIPTS.append(script)
     return {"script_id": script["script_id"], "script": {k: v for k, v in script.items() if k != "code"}}
@@ -503,13 +952,27 @@ ROUTES = {
     ("GET", "block-link-options"): link_options,
     ("GET", "block-model-profiles"): list_profiles, ("POST", "block-model-profiles"): save_profile,
     ("POST", "block-model-profiles/delete"): delete_profile,
+    ("POST", "scripts/run"): post_script_run, ("POST", "scripts/stop"): lambda q, b: {"stopping": stop_run(b.get("run_id"))},
+    ("POST", "plays/run"): post_play_run, ("POST", "plays/stop"): lambda q, b: {"stopping": stop_run(b.get("run_id"))},
+    ("GET", "cron/jobs"): list_jobs, ("POST", "cron/jobs"): save_job,
+    ("GET", "cron/runs"): lambda q, b: {"runs": page(run_rows(q), q, 50)},
 }
-PREFIX_ROUTES = {
-    ("GET", "chats/"): lambda rest, body: get_chat(rest),
-    ("DELETE", "chats/"): delete_chat,
-    ("DELETE", "plays/programs/"): lambda rest, body: delete_record(PLAYS, "id", rest, body),
-    ("DELETE", "blocks/"): lambda rest, body: delete_block(rest, body),
+# Routes with ids in the path: each {id} matches one segment and is handed on after query and body.
+ID_ROUTES = {
+    ("GET", "chats/{id}"): lambda q, b, chat_id: get_chat(chat_id),
+    ("DELETE", "chats/{id}"): lambda q, b, chat_id: delete_chat(chat_id, b),
+    ("POST", "plays/programs/{id}"): save_play,
+    ("DELETE", "plays/programs/{id}"): lambda q, b, program_id: delete_record(PLAYS, "id", program_id, b),
+    ("GET", "plays/runs/{id}"): get_play_run,
+    ("DELETE", "blocks/{id}"): lambda q, b, block_id: delete_block(block_id, b),
+    ("POST", "cron/jobs/{id}"): save_job, ("DELETE", "cron/jobs/{id}"): delete_job,
+    ("POST", "cron/jobs/{id}/enabled"): set_job_enabled, ("POST", "cron/jobs/{id}/run"): post_job_run,
+    ("POST", "cron/jobs/{id}/stop"): stop_job,
+    ("GET", "cron/jobs/{id}/runs"): lambda q, b, job_id: {"runs": page(run_rows(q, job_id), q, 50)},
+    ("GET", "cron/runs/{id}"): get_cron_run,
 }
+# Long calls run outside LOCK and take it themselves, so polls and stop requests are answered meanwhile.
+UNLOCKED = {("POST", "chat"), ("POST", "scripts/run"), ("POST", "plays/run"), ("POST", "cron/jobs/{id}/run")}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -524,24 +987,25 @@ class Handler(BaseHTTPRequestHandler):
         length = int(self.headers.get("Content-Length") or 0)
         try:
             body = json.loads(self.rfile.read(length) or b"{}") if length else {}
-            if method == "POST" and path == "chat":
-                reply = chat_turn(body)
+            key, handler, ids = self.route(method, path)
+            if key in UNLOCKED:
+                reply = handler(query, body, *ids)
             else:
                 with LOCK:
-                    reply = self.route(method, path, query, body)
-                    reply = json.loads(json.dumps(reply))
+                    reply = json.loads(json.dumps(handler(query, body, *ids)))
             self.send(200, reply)
         except ApiError as error:
             self.send(error.status, {"error": str(error)})
         except (ValueError, TypeError, KeyError) as error:
             self.send(400, {"error": f"Bad request: {error}"})
 
-    def route(self, method, path, query, body):
+    def route(self, method, path):
         if (method, path) in ROUTES:
-            return ROUTES[(method, path)](query, body)
-        for (route_method, prefix), handler in PREFIX_ROUTES.items():
-            if method == route_method and path.startswith(prefix) and "/" not in path[len(prefix):]:
-                return handler(unquote(path[len(prefix):]), body)
+            return (method, path), ROUTES[(method, path)], []
+        for (route_method, pattern), handler in ID_ROUTES.items():
+            match = re.fullmatch(re.escape(pattern).replace(re.escape("{id}"), "([^/]+)"), path)
+            if method == route_method and match:
+                return (method, pattern), handler, [unquote(i) for i in match.groups()]
         raise ApiError(404, f"No such endpoint: {method} /{path}")
 
     def send(self, code, payload):
@@ -570,6 +1034,7 @@ def main():
     parser.add_argument("--port", type=int, required=True)
     port = parser.parse_args().port
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
+    threading.Thread(target=scheduler, daemon=True).start()
     print(f"Backend stand-in listening on http://127.0.0.1:{port}/", flush=True)
     server.serve_forever()
 
