@@ -1,8 +1,9 @@
 """Stand-in for the ZenbeRa Python backend, which cannot be had here.
 
 A small HTTP server on 127.0.0.1:<--port>, Python 3 standard library only, with all state in memory.
-It serves the endpoints the Windows app calls on this machine (status, workspace tools, Scripts,
-Plays, Cron jobs, Blocks, chats, stacks, Community import) and computes every reply from what was
+It serves the endpoints the Windows app calls on this machine (status, workspace tools for memories
+with their entities and facts, search, Flows with their versions, Blocks and Spaces; Scripts, Plays,
+Cron jobs, chats, stacks with thread summaries and clusters, Community import) and computes every reply from what was
 stored or run. It is not a model: a chat turn answers from the stored memories that match the
 message's words, and streams that answer into the chat's log record in steps so that a poll sees it
 grow. Scripts run for real as subprocesses; a Play runs only the lines the app itself writes
@@ -28,9 +29,29 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlparse
 
 LOCK = threading.RLock()
-ACTIVE = {"group": "main"}
-GROUPS = {"main"}
+
+
+def configured_group():
+    """The first RAG_DEFAULT_GROUP of the user's .rag-terminal/.env (the line the app rewrites), else main."""
+    try:
+        with open(os.path.join(os.path.expanduser("~"), ".rag-terminal", ".env"), encoding="utf-8") as file:
+            for line in file:
+                key, _, value = line.strip().partition("=")
+                if key.upper() == "RAG_DEFAULT_GROUP":
+                    value = value.strip()
+                    if len(value) >= 2 and value[0] == value[-1] == '"':
+                        value = json.loads(value)
+                    return value.strip() or "main"
+    except (OSError, ValueError):
+        pass
+    return "main"
+
+
+ACTIVE = {"group": configured_group()}
+GROUPS = {ACTIVE["group"]}
 MEMORIES, FLOWS, BLOCKS, SCRIPTS, PLAYS, SPACES, CHATS = [], [], [], [], [], [], []
+FLOW_VERSIONS = {}  # flow_id -> every saved version of that Flow, oldest first
+SUMMARIES, CLUSTERS = [], []
 CRON_JOBS, CRON_RUNS = [], []
 RUNS = {}  # run_id -> {"stop": Event, "process": Popen or None} while a Script, Play or cron run goes on
 PLAY_RUNS = {}  # run_id -> {"run_id", "status", "trace"}: the live trace of a Play run
@@ -64,9 +85,11 @@ def page(rows, args, default_limit=100):
     return rows[offset:offset + limit]
 
 
-def group_of(args):
+def group_of(args, adds=False):
+    """The call's stack; only a call that stores a record adds its stack to the stacks."""
     group = args.get("group_id") or (args.get("group_ids") or [None])[0] or ACTIVE["group"]
-    GROUPS.add(group)
+    if adds:
+        GROUPS.add(group)
     return group
 
 
@@ -88,14 +111,38 @@ def get_episodes(args):
     return {"episodes": page(rows, args)}
 
 
+ENTITY_KEYS, FACT_KEYS = ("name", "kind", "summary"), ("source", "relation", "target", "fact")
+
+
+def graph_rows(rows, keys):
+    """The entities or facts typed into a memory, as strings; rows with no text are dropped."""
+    rows = [{key: str(row.get(key) or "").strip() for key in keys} for row in rows or [] if isinstance(row, dict)]
+    return [row for row in rows if any(row.values())]
+
+
+def store_graph(memory, args):
+    for key, keys in (("entities", ENTITY_KEYS), ("facts", FACT_KEYS)):
+        if key in args:
+            memory[key] = graph_rows(args[key], keys)
+
+
+def thread_changed(memory):
+    """A change to a memory marks the summary of its thread as needing an update."""
+    for summary in SUMMARIES:
+        if summary["group_id"] == memory["group_id"] and summary["thread"] == memory["thread"]:
+            summary["dirty"] = True
+
+
 def add_memory(args):
     memory = {"id": new_id(), "name": args.get("name") or "", "content": args.get("content") or "",
               "content_type": args.get("content_type") or "text", "thread": args.get("thread") or "default",
               "source_description": args.get("source_description") or "", "metadata": args.get("metadata") or {},
-              "group_id": group_of(args), "created_at": now()}
+              "group_id": group_of(args, adds=True), "created_at": now(), "entities": [], "facts": []}
     if not memory["content"].strip():
         return {"error": "Memory content is empty."}
+    store_graph(memory, args)
     MEMORIES.append(memory)
+    thread_changed(memory)
     return {"message": "Memory saved.", "episode_id": memory["id"]}
 
 
@@ -103,9 +150,12 @@ def update_memory(args):
     memory = find(MEMORIES, "id", args.get("episode_id"))
     if memory is None:
         return {"error": "Memory not found."}
+    thread_changed(memory)
     for key in ("name", "content", "content_type", "thread"):
         if args.get(key) is not None:
             memory[key] = args[key]
+    store_graph(memory, args)
+    thread_changed(memory)
     return {"message": "Memory updated.", "episode_id": memory["id"]}
 
 
@@ -114,7 +164,13 @@ def delete_episode(args):
     if memory is None:
         return {"error": "Memory not found."}
     MEMORIES.remove(memory)
+    thread_changed(memory)
     return {"message": "Memory deleted."}
+
+
+def get_episode_entities(args):
+    memories = [find(MEMORIES, "id", episode_id) for episode_id in args.get("episode_ids") or []]
+    return {"episodes": {m["id"]: {"entities": m["entities"], "facts": m["facts"]} for m in memories if m}}
 
 
 def list_flows(args):
@@ -122,20 +178,59 @@ def list_flows(args):
     return {"flows": page(rows, args)}
 
 
+FLOW_FIELDS = ("name", "purpose", "procedure", "note", "enabled", "source")
+
+
+def new_flow_version(flow, changes):
+    """Every change of a Flow is a new version; the earlier ones are kept."""
+    for key in FLOW_FIELDS:
+        if changes.get(key) is not None:
+            flow[key] = changes[key]
+    flow["version"] += 1
+    flow["updated_at"] = now()
+    FLOW_VERSIONS.setdefault(flow["flow_id"], []).append(
+        {"version": flow["version"], "saved_at": flow["updated_at"], **{key: flow.get(key, "") for key in FLOW_FIELDS}})
+    return {"flow_id": flow["flow_id"], "version": flow["version"], "flow": flow}
+
+
 def save_flow(args):
-    group = group_of(args)
+    group = group_of(args, adds=True)
     flow = find(FLOWS, "flow_id", args.get("flow_id"), group) if args.get("flow_id") else None
+    if args.get("flow_id") and flow is None:
+        return {"error": "Flow not found."}
     if not (args.get("name") or (flow or {}).get("name")):
         return {"error": "A Flow needs a name."}
+    expected = args.get("expected_version")
+    if flow is not None and expected is not None and int(expected) != flow["version"]:
+        return {"error": f"The Flow was changed elsewhere (now version {flow['version']}); reload it before saving."}
     if flow is None:
         flow = {"flow_id": new_id(), "group_id": group, "version": 0, "enabled": True, "created_at": now()}
         FLOWS.append(flow)
-    for key in ("name", "purpose", "procedure", "note", "enabled", "source"):
-        if args.get(key) is not None:
-            flow[key] = args[key]
-    flow["version"] += 1
-    flow["updated_at"] = now()
-    return {"flow_id": flow["flow_id"], "version": flow["version"], "flow": flow}
+    return new_flow_version(flow, args)
+
+
+def find_flow(args):
+    flow = find(FLOWS, "flow_id", args.get("flow_id"), group_of(args))
+    if flow is None:
+        raise ApiError(404, "Flow not found.")
+    return flow
+
+
+def list_flow_versions(args):
+    flow = find_flow(args)
+    return {"versions": [{**v, "current": v["version"] == flow["version"]} for v in reversed(FLOW_VERSIONS[flow["flow_id"]])]}
+
+
+def restore_flow_version(args):
+    flow = find_flow(args)
+    old = find(FLOW_VERSIONS[flow["flow_id"]], "version", int(args.get("version") or 0))
+    if old is None:
+        return {"error": "No such version of this Flow."}
+    return new_flow_version(flow, {**old, "source": args.get("source") or old.get("source")})
+
+
+def set_flow_enabled(args):
+    return new_flow_version(find_flow(args), {"enabled": bool(args.get("enabled")), "source": args.get("source")})
 
 
 def delete_flow(args):
@@ -143,6 +238,7 @@ def delete_flow(args):
     if flow is None:
         return {"error": "Flow not found."}
     FLOWS.remove(flow)
+    FLOW_VERSIONS.pop(flow["flow_id"], None)
     for block in BLOCKS:
         block["flow_ids"] = [i for i in block["flow_ids"] if i != flow["flow_id"]]
     return {"message": "Flow deleted."}
@@ -161,19 +257,21 @@ def list_blocks(args):
 
 
 def apply_block(block, args):
+    parent = args.get("parent_block_id", block.get("parent_block_id"))
+    dependencies = args.get("dependency_block_ids", block["dependency_block_ids"]) or []
+    if parent == block["block_id"] or block["block_id"] in dependencies:
+        raise ApiError(400, "A Block cannot link to itself.")
     for key in ("scope", "summary", "status", "parent_block_id", "model_profile_id"):
         if key in args:
             block[key] = args[key]
     for key in BLOCK_LISTS:
         if key in args:
             block[key] = list(dict.fromkeys(args[key] or []))
-    if block.get("parent_block_id") == block["block_id"] or block["block_id"] in block["dependency_block_ids"]:
-        raise ApiError(400, "A Block cannot link to itself.")
     block["updated_at"] = now()
 
 
 def create_block(args):
-    group = group_of(args)
+    group = group_of(args, adds=True)
     if not (args.get("scope") or "").strip():
         return {"error": "A Block needs a scope."}
     block_id = args.get("block_id") or new_id()
@@ -242,7 +340,46 @@ def set_script_enabled(args):
 
 
 def list_spaces(args):
-    return {"spaces": in_group(SPACES, group_of(args))}
+    group = group_of(args)
+    main = {"id": "main", "name": "Main", "group_id": group, "blockIDs": [b["block_id"] for b in in_group(BLOCKS, group)]}
+    return {"spaces": [main] + in_group(SPACES, group)}
+
+
+def create_space(args):
+    name = (args.get("name") or "").strip()
+    if not name:
+        return {"error": "A Space needs a name."}
+    space = {"id": new_id(), "name": name, "group_id": group_of(args, adds=True), "blockIDs": []}
+    SPACES.append(space)
+    return {"space": space}
+
+
+def find_space(args):
+    if args.get("space_id") == "main":
+        raise ApiError(400, "Main holds every Block of the stack and cannot be changed.")
+    space = find(SPACES, "id", args.get("space_id"), group_of(args))
+    if space is None:
+        raise ApiError(404, "Space not found.")
+    return space
+
+
+def update_space(args):
+    space = find_space(args)
+    if not (args.get("name") or "").strip():
+        return {"error": "A Space needs a name."}
+    space["name"] = args["name"].strip()
+    return {"space": space}
+
+
+def delete_space(args):
+    SPACES.remove(find_space(args))
+    return {"deleted": args["space_id"]}
+
+
+def remove_block_from_space(args):
+    space = find_space(args)
+    space["blockIDs"] = [i for i in space["blockIDs"] if i != args.get("block_id")]
+    return {"space": space}
 
 
 def matching_memories(query, groups):
@@ -258,23 +395,135 @@ def matching_memories(query, groups):
     return scored
 
 
+def matching_graph(query, groups, key, keys):
+    """The stored entities or facts of the stacks' memories that share words with the query."""
+    wanted = words(query)
+    scored = []
+    for memory in MEMORIES:
+        if memory["group_id"] not in groups:
+            continue
+        for index, row in enumerate(memory[key]):
+            shared = wanted & words(" ".join(row[k] for k in keys))
+            if shared:
+                scored.append((round(len(shared) / len(wanted), 3), f"{memory['id']}:{key}:{index}", row))
+    scored.sort(key=lambda hit: -hit[0])
+    return scored
+
+
 def search_memory_facts(args):
-    hits = matching_memories(args.get("query"), args.get("group_ids") or [ACTIVE["group"]])
-    return {"results": [{"id": m["id"], "type": "passage", "text": m["content"], "score": round(score, 3)}
-                        for score, m in hits[: int(args.get("k") or 10)]]}
+    groups = args.get("group_ids") or [ACTIVE["group"]]
+    rows = [(score, {"id": m["id"], "type": "passage", "text": m["content"], "score": round(score, 3)})
+            for score, m in matching_memories(args.get("query"), groups)]
+    rows += [(score, {"id": row_id, "type": "fact", "manual": True, **row, "score": score})
+             for score, row_id, row in matching_graph(args.get("query"), groups, "facts", FACT_KEYS)]
+    rows.sort(key=lambda hit: -hit[0])
+    return {"results": [row for _, row in rows[: int(args.get("k") or 10)]]}
 
 
 def search_nodes(args):
-    hits = matching_memories(args.get("query"), args.get("group_ids") or [ACTIVE["group"]])
-    return {"nodes": [{"id": m["id"], "name": m["name"] or m["content"][:60], "kind": "memory",
-                       "summary": m["content"][:200], "score": round(score, 3)}
-                      for score, m in hits[: int(args.get("k") or 10)]]}
+    nodes = {}
+    for score, row_id, row in matching_graph(args.get("query"), args.get("group_ids") or [ACTIVE["group"]], "entities", ENTITY_KEYS):
+        nodes.setdefault(row["name"].lower(), {"id": row_id, **row, "score": score})
+    return {"nodes": list(nodes.values())[: int(args.get("k") or 10)]}
 
 
-TOOLS = {f.__name__: f for f in (get_episodes, add_memory, update_memory, delete_episode, list_flows, save_flow,
+# ---------------------------------------------------------------------------------------- stacks
+STOP_WORDS = {"the", "and", "that", "this", "with", "from", "have", "will", "into", "when", "what", "your", "about"}
+
+
+def summarize_thread(args):
+    """One summary per memory thread of the stack, made from its memories' names and first lines."""
+    group = group_of(args)
+    threads = {}
+    for memory in in_group(MEMORIES, group):
+        threads.setdefault(memory["thread"], []).append(memory)
+    SUMMARIES[:] = [s for s in SUMMARIES if s["group_id"] != group]
+    for thread, memories in threads.items():
+        lines = [(m["name"] or m["content"].strip().splitlines()[0])[:120] for m in memories]
+        SUMMARIES.append({"group_id": group, "thread": thread, "episode_count": len(memories), "dirty": False,
+                          "summary": f"{len(memories)} memor{'y' if len(memories) == 1 else 'ies'}: " + "; ".join(lines),
+                          "updated_at": now()})
+    return {"summaries": in_group(SUMMARIES, group), "count": len(threads)}
+
+
+def build_clusters(args):
+    """Clusters of the stack's memories: memories of one thread, or sharing two or more longer
+    words, fall in one cluster; the cluster is named by the words most of its members share."""
+    group = group_of(args)
+    memories = in_group(MEMORIES, group)
+    keys = [{w for w in words(m["name"] + " " + m["content"]) if len(w) > 3 and w not in STOP_WORDS} for m in memories]
+    owner = list(range(len(memories)))
+
+    def root(i):
+        while owner[i] != i:
+            i = owner[i]
+        return i
+
+    for i in range(len(memories)):
+        for j in range(i + 1, len(memories)):
+            if memories[i]["thread"] == memories[j]["thread"] or len(keys[i] & keys[j]) >= 2:
+                owner[root(j)] = root(i)
+    groups = {}
+    for i in range(len(memories)):
+        groups.setdefault(root(i), []).append(i)
+    CLUSTERS[:] = [c for c in CLUSTERS if c["group_id"] != group]
+    for members in groups.values():
+        counts = {}
+        for i in members:
+            for word in keys[i]:
+                counts[word] = counts.get(word, 0) + 1
+        top = sorted(counts, key=lambda w: (-counts[w], w))[:3]
+        CLUSTERS.append({"group_id": group, "name": ", ".join(top) or memories[members[0]]["thread"],
+                         "summary": f"{len(members)} memor{'y' if len(members) == 1 else 'ies'} about " + (", ".join(top) or "one thread"),
+                         "members": [memories[i]["name"] or memories[i]["id"] for i in members], "created_at": now()})
+    return {"clusters": in_group(CLUSTERS, group)}
+
+
+def stack_data(query, _body):
+    group = query.get("group_id") or ACTIVE["group"]
+    return {"summaries": in_group(SUMMARIES, group), "clusters": in_group(CLUSTERS, group)}
+
+
+def clear_graph(args):
+    """Removes the stacks' memories, Flows, summaries, clusters and Blocks and empties their Spaces;
+    Scripts, Plays, cron jobs and chats stay."""
+    cleared = {}
+    for group in args.get("group_ids") or [ACTIVE["group"]]:
+        for name, rows in (("memories", MEMORIES), ("flows", FLOWS), ("summaries", SUMMARIES),
+                           ("clusters", CLUSTERS), ("blocks", BLOCKS)):
+            gone = in_group(rows, group)
+            rows[:] = [row for row in rows if row.get("group_id") != group]
+            cleared[name] = cleared.get(name, 0) + len(gone)
+            if rows is FLOWS:
+                for flow in gone:
+                    FLOW_VERSIONS.pop(flow["flow_id"], None)
+        for space in in_group(SPACES, group):
+            space["blockIDs"] = []
+    return {"cleared": cleared}
+
+
+def delete_stack(_query, body):
+    """Removes the stack with its records, chats aside; when it was the active stack, another one
+    becomes active."""
+    group = body.get("group_id") or ""
+    if group not in GROUPS:
+        raise ApiError(404, f"Stack '{group}' does not exist.")
+    clear_graph({"group_ids": [group]})
+    for rows in (SPACES, SCRIPTS, PLAYS, CRON_JOBS, CRON_RUNS):
+        rows[:] = [row for row in rows if row.get("group_id") != group]
+    GROUPS.discard(group)
+    if ACTIVE["group"] == group:
+        ACTIVE["group"] = "main" if "main" in GROUPS or not GROUPS else sorted(GROUPS)[0]
+        GROUPS.add(ACTIVE["group"])
+    return {"deleted": group, "active_stack": ACTIVE["group"]}
+
+
+TOOLS = {f.__name__: f for f in (get_episodes, add_memory, update_memory, delete_episode, get_episode_entities,
+                                 list_flows, save_flow, list_flow_versions, restore_flow_version, set_flow_enabled,
                                  delete_flow, list_blocks, create_block, update_block, list_scripts, read_script,
                                  create_script, update_script, delete_script, set_script_enabled, list_spaces,
-                                 search_nodes, search_memory_facts)}
+                                 create_space, update_space, delete_space, remove_block_from_space, search_nodes,
+                                 search_memory_facts, summarize_thread, build_clusters, clear_graph)}
 
 
 def call_tool(body):
@@ -633,7 +882,7 @@ def read_job(body):
            "target_id": body.get("target_id") or "", "trigger_mode": body.get("trigger_mode") or "schedule",
            "keep_active": bool(body.get("keep_active")), "cron_expression": (body.get("cron_expression") or "").strip(),
            "timezone": (body.get("timezone") or "UTC").strip(), "enabled": bool(body.get("enabled", True)),
-           "args": [str(a) for a in body.get("args") or []], "group_id": group_of(body)}
+           "args": [str(a) for a in body.get("args") or []], "group_id": group_of(body, adds=True)}
     if not job["name"]:
         raise ApiError(400, "A cron job needs a name.")
     if job["target_type"] not in ("script", "ragscript"):
@@ -828,7 +1077,7 @@ def list_plays(query, _body):
 
 
 def save_play(_query, body, program_id=None):
-    group = group_of(body)
+    group = group_of(body, adds=True)
     if not (body.get("name") or "").strip():
         raise ApiError(400, "A Play needs a name.")
     program = find(PLAYS, "id", program_id, group) if program_id else None
@@ -851,6 +1100,8 @@ def delete_record(rows, key, record_id, body):
 
 def delete_block(block_id, body):
     reply = delete_record(BLOCKS, "block_id", block_id, body)
+    for space in SPACES:
+        space["blockIDs"] = [i for i in space["blockIDs"] if i != block_id]
     for block in BLOCKS:
         block["dependency_block_ids"] = [i for i in block["dependency_block_ids"] if i != block_id]
         if block.get("parent_block_id") == block_id:
@@ -875,7 +1126,7 @@ def new_script(body, enabled):
         return {"error": "A Script needs a name."}
     script = {"script_id": new_id(), "name": body["name"], "description": body.get("description") or "",
               "code": body.get("code") or "", "run_command": body.get("run_command") or "python {script_path}",
-              "timeout": int(body.get("timeout") or 30), "enabled": enabled, "group_id": group_of(body),
+              "timeout": int(body.get("timeout") or 30), "enabled": enabled, "group_id": group_of(body, adds=True),
               "updated_at": now()}
     SCRIPTS.append(script)
     return {"script_id": script["script_id"], "script": {k: v for k, v in script.items() if k != "code"}}
@@ -921,6 +1172,8 @@ def save_profile(_query, body):
     if not (body.get("name") or "").strip():
         raise ApiError(400, "A profile needs a name.")
     profile = find(PROFILES, "id", body.get("id")) if body.get("id") else None
+    if body.get("id") and profile is None:
+        raise ApiError(404, "Profile not found.")
     if profile is None:
         profile = {"id": new_id(), "is_default": False}
         PROFILES.append(profile)
@@ -956,6 +1209,7 @@ ROUTES = {
     ("POST", "plays/run"): post_play_run, ("POST", "plays/stop"): lambda q, b: {"stopping": stop_run(b.get("run_id"))},
     ("GET", "cron/jobs"): list_jobs, ("POST", "cron/jobs"): save_job,
     ("GET", "cron/runs"): lambda q, b: {"runs": page(run_rows(q), q, 50)},
+    ("GET", "stacks/data"): stack_data, ("POST", "stacks/delete"): delete_stack,
 }
 # Routes with ids in the path: each {id} matches one segment and is handed on after query and body.
 ID_ROUTES = {
