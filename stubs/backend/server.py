@@ -100,6 +100,12 @@ def find(rows, key, value, group=None):
     return None
 
 
+def found(row, what):
+    if row is None:
+        raise ApiError(404, f"{what} not found.")
+    return row
+
+
 def in_group(rows, group):
     return [row for row in rows if row.get("group_id") == group]
 
@@ -210,10 +216,7 @@ def save_flow(args):
 
 
 def find_flow(args):
-    flow = find(FLOWS, "flow_id", args.get("flow_id"), group_of(args))
-    if flow is None:
-        raise ApiError(404, "Flow not found.")
-    return flow
+    return found(find(FLOWS, "flow_id", args.get("flow_id"), group_of(args)), "Flow")
 
 
 def list_flow_versions(args):
@@ -357,10 +360,7 @@ def create_space(args):
 def find_space(args):
     if args.get("space_id") == "main":
         raise ApiError(400, "Main holds every Block of the stack and cannot be changed.")
-    space = find(SPACES, "id", args.get("space_id"), group_of(args))
-    if space is None:
-        raise ApiError(404, "Space not found.")
-    return space
+    return found(find(SPACES, "id", args.get("space_id"), group_of(args)), "Space")
 
 
 def update_space(args):
@@ -901,10 +901,7 @@ def read_job(body):
 
 
 def find_job(job_id, group):
-    job = find(CRON_JOBS, "job_id", job_id, group)
-    if job is None:
-        raise ApiError(404, "Cron job not found.")
-    return job
+    return found(find(CRON_JOBS, "job_id", job_id, group), "Cron job")
 
 
 def list_jobs(query, _body):
