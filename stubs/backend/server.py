@@ -3,12 +3,15 @@
 A small HTTP server on 127.0.0.1:<--port>, Python 3 standard library only, with all state in memory.
 It serves the endpoints the Windows app calls on this machine (status, workspace tools for memories
 with their entities and facts, search, Flows with their versions, Blocks and Spaces; Scripts, Plays,
-Cron jobs, chats, stacks with thread summaries and clusters, Community import) and computes every reply from what was
-stored or run. It is not a model: a chat turn answers from the stored memories that match the
-message's words, and streams that answer into the chat's log record in steps so that a poll sees it
-grow. Scripts run for real as subprocesses; a Play runs only the lines the app itself writes
-(output.show and listen), and a scheduler thread starts due cron jobs. BackendManager starts it like
-the real backend (RAG_BACKEND_DIR=stubs/backend).
+Cron jobs, chats, stacks with thread summaries and clusters, Community import, token usage, tools
+and MCP settings, model tests, the tunnel, channels and Community sign-in verification) and computes
+every reply from what was stored, run or checked. It is not a model: a chat turn answers from the
+stored memories that match the message's words, and streams that answer into the chat's log record
+in steps so that a poll sees it grow. Scripts run for real as subprocesses; a Play runs only the
+lines the app itself writes (output.show and listen), and a scheduler thread starts due cron jobs.
+The tunnel, the chat channels and the browser check of a Community sign-in stand for outside
+services: they are plain state machines. BackendManager starts it like the real backend
+(RAG_BACKEND_DIR=stubs/backend).
 """
 import argparse
 import ast
@@ -16,7 +19,10 @@ import base64
 import json
 import os
 import re
+import secrets
 import shlex
+import shutil
+import socket
 import subprocess
 import sys
 import tempfile
@@ -31,24 +37,8 @@ from urllib.parse import parse_qs, unquote, urlparse
 LOCK = threading.RLock()
 
 
-def configured_group():
-    """The first RAG_DEFAULT_GROUP of the user's .rag-terminal/.env (the line the app rewrites), else main."""
-    try:
-        with open(os.path.join(os.path.expanduser("~"), ".rag-terminal", ".env"), encoding="utf-8") as file:
-            for line in file:
-                key, _, value = line.strip().partition("=")
-                if key.upper() == "RAG_DEFAULT_GROUP":
-                    value = value.strip()
-                    if len(value) >= 2 and value[0] == value[-1] == '"':
-                        value = json.loads(value)
-                    return value.strip() or "main"
-    except (OSError, ValueError):
-        pass
-    return "main"
-
-
-ACTIVE = {"group": configured_group()}
-GROUPS = {ACTIVE["group"]}
+ACTIVE = {"group": "main"}  # main() starts on the stack that the user's .env names
+GROUPS = {"main"}
 MEMORIES, FLOWS, BLOCKS, SCRIPTS, PLAYS, SPACES, CHATS = [], [], [], [], [], [], []
 FLOW_VERSIONS = {}  # flow_id -> every saved version of that Flow, oldest first
 SUMMARIES, CLUSTERS = [], []
@@ -530,6 +520,8 @@ def call_tool(body):
     tool = TOOLS.get(body.get("name"))
     if tool is None:
         return {"error": f"Unknown tool: {body.get('name')}"}
+    if not TOOL_ENABLED.get(body.get("name"), True):
+        return {"error": f"The tool {body.get('name')} is turned off in Settings."}
     try:
         return tool(body.get("arguments") or {})
     except ApiError as error:
@@ -573,6 +565,7 @@ def chat_turn(body):
     else:
         answer = "I have no stored memories about that yet."
     pieces = re.findall(r"\S+\s*", answer)
+    generating = time.monotonic()
     for index in range(0, len(pieces), 4):
         with LOCK:
             log["final_answer"] = "".join(pieces[: index + 4])
@@ -583,7 +576,10 @@ def chat_turn(body):
         log.update(status="completed", completed_at=now(), final_answer=answer, metrics={
             "elapsed_seconds": round(time.monotonic() - started, 3), "input_tokens": input_tokens,
             "output_tokens": output_tokens, "total_tokens": input_tokens + output_tokens, "model_rounds": 1,
-            "context_tokens": input_tokens, "context_limit_tokens": CONTEXT_LIMIT})
+            "context_tokens": input_tokens, "context_limit_tokens": CONTEXT_LIMIT,
+            "model": dict(env_pairs()).get("RAG_LLM_MODEL") or "stand-in",
+            "prompt_processing_seconds": round(generating - started, 3),
+            "generation_seconds": round(time.monotonic() - generating, 3)})
         return json.loads(json.dumps(log))
 
 
@@ -1026,14 +1022,319 @@ def scheduler():
             threading.Thread(target=background_run, args=(job, "schedule"), daemon=True).start()
 
 
-# ---------------------------------------------------------------------------------------- routes
+# ------------------------------------------------------------------- status, settings and tools
+def env_pairs():
+    """The KEY=value lines of the user's .rag-terminal/.env, which the app's Settings page writes;
+    a double-quoted value is a JSON string."""
+    pairs = []
+    try:
+        with open(os.path.join(os.path.expanduser("~"), ".rag-terminal", ".env"), encoding="utf-8") as file:
+            for line in file:
+                key, sep, value = line.strip().partition("=")
+                if not sep or key.startswith("#"):
+                    continue
+                value = value.strip()
+                if len(value) >= 2 and value[0] == value[-1] == '"':
+                    try:
+                        value = json.loads(value)
+                    except ValueError:
+                        value = value[1:-1]
+                pairs.append((key.strip().upper(), value))
+    except OSError:
+        pass
+    return pairs
+
+
+def reachable(url, seconds=2):
+    """Whether a TCP connection to the URL's host and port succeeds in time, and why not."""
+    parsed = urlparse(url or "")
+    if parsed.scheme not in ("http", "https") or not parsed.hostname:
+        return False, f"'{url}' is not a well-formed http(s) URL."
+    try:
+        port = parsed.port or (443 if parsed.scheme == "https" else 80)
+        socket.create_connection((parsed.hostname, port), timeout=seconds).close()
+        return True, ""
+    except (OSError, ValueError) as error:
+        return False, f"Could not reach {parsed.hostname}:{parsed.port or ''}: {error}"
+
+
 def status(_query, _body):
-    return {"status": "ok", "version": "stand-in", "database": "memory", "databases": {"memory": "in-process"},
-            "active_group": ACTIVE["group"],
-            "counts": {"memories": len(MEMORIES), "flows": len(FLOWS), "blocks": len(BLOCKS),
-                       "scripts": len(SCRIPTS), "plays": len(PLAYS), "chats": len(CHATS)}}
+    env = dict(env_pairs())
+    api = env.get("RAG_LLM_API") or "openai"
+    base = env.get("RAG_ANTHROPIC_BASE_URL" if api == "anthropic" else "RAG_OPENAI_BASE_URL")
+    llm = {"provider": api, "reachable": bool(base) and reachable(base)[0]}
+    if env.get("RAG_LLM_MODEL"):
+        llm["model"] = env["RAG_LLM_MODEL"]
+    with LOCK:
+        return {"status": "ok", "version": "stand-in", "database": "memory", "databases": {"memory": "in-process"},
+                "active_group": ACTIVE["group"], "llm": llm,
+                "embedding": {"model": env.get("RAG_EMBED_MODEL") or "hash", "dim": None},
+                "reranking": {"enabled": env.get("RAG_RERANK_ENABLED", "").lower() == "true",
+                              "provider": env.get("RAG_RERANK_PROVIDER", ""), "model": env.get("RAG_RERANK_MODEL", ""),
+                              "candidates": int(env.get("RAG_RERANK_CANDIDATES") or 0)},
+                "extraction_mode": env.get("RAG_EXTRACTION") or "auto",
+                "data_dir": os.path.expanduser(env.get("RAG_DATA_DIR") or "~/.rag-terminal/data"),
+                "counts": {"memories": len(MEMORIES), "flows": len(FLOWS), "blocks": len(BLOCKS),
+                           "scripts": len(SCRIPTS), "plays": len(PLAYS), "chats": len(CHATS)}}
 
 
+TOOL_ENABLED = {}  # tool name -> False once Settings turned it off
+TOOL_CATEGORIES = (("episode", "Memories"), ("memory", "Memories"), ("flow", "Flows"), ("block", "Blocks"),
+                   ("script", "Scripts"), ("space", "Spaces"), ("search", "Search"), ("thread", "Stacks"),
+                   ("cluster", "Stacks"), ("graph", "Stacks"))
+
+
+def list_tools(_query=None, _body=None):
+    return {"tools": [{"name": name, "display_name": name.replace("_", " ").capitalize(),
+                       "description": (tool.__doc__ or name.replace("_", " ").capitalize() + ".").strip().splitlines()[0],
+                       "category": next((c for word, c in TOOL_CATEGORIES if word in name), "Other"),
+                       "source": "zenbera", "enabled": TOOL_ENABLED.get(name, True)} for name, tool in TOOLS.items()]}
+
+
+def tool_settings(_query, body):
+    updates = body.get("updates") or {}
+    unknown = [name for name in updates if name not in TOOLS]
+    if unknown:
+        raise ApiError(400, "Unknown tools: " + ", ".join(unknown))
+    TOOL_ENABLED.update({name: bool(enabled) for name, enabled in updates.items()})
+    return list_tools()
+
+
+MCP_SERVERS = []
+
+
+def mcp_config(_query, body):
+    """Stores the MCP servers and checks each: a stdio command is found on PATH, an http or sse URL
+    takes a TCP connection. The stand-in speaks no MCP, so no server lists tools."""
+    servers = [s for s in body.get("servers") or [] if isinstance(s, dict)]
+    rows = []
+    for server in servers:
+        row = {"name": server.get("name") or "", "reachable": False, "tool_count": 0, "error_stage": "", "error": ""}
+        command = shlex.split(server.get("command") or "", posix=os.name != "nt")
+        if not server.get("enabled", True):
+            row.update(error_stage="config", error="The server is turned off.")
+        elif server.get("transport") == "stdio":
+            if command and shutil.which(command[0]):
+                row["reachable"] = True
+            else:
+                row.update(error_stage="start", error=f"The command '{command[0] if command else ''}' is not on PATH.")
+        else:
+            row["reachable"], row["error"] = reachable(server.get("url"))
+            row["error_stage"] = "" if row["reachable"] else "connect"
+        rows.append(row)
+    with LOCK:
+        MCP_SERVERS[:] = servers
+        enabled = sum(1 for name in TOOLS if TOOL_ENABLED.get(name, True))
+    return {"servers": rows, "model_tool_count": enabled}
+
+
+STAGE_PREFIXES = {"chat": "RAG_LLM_", "flow": "RAG_FLOW_LLM_", "context": "RAG_CONTEXT_LLM_",
+                  "trimmer": "RAG_TRIMMER_LLM_", "embedding": "RAG_EMBED_"}
+
+
+def test_model_settings(_query, body):
+    """Checks a Settings section's unsaved values: the model is named and the base URL is well formed
+    and takes a TCP connection; the local provider needs no endpoint."""
+    stage, env = body.get("stage"), {k.upper(): str(v) for k, v in (body.get("environment") or {}).items()}
+    if stage not in STAGE_PREFIXES:
+        raise ApiError(400, f"Unknown stage: {stage}")
+    prefix = STAGE_PREFIXES[stage]
+    api = env.get(prefix + ("PROVIDER" if stage == "embedding" else "API")) or "openai"
+    model = env.get(prefix + "MODEL", "").strip()
+    base = env.get(prefix + "BASE_URL")
+    if stage == "chat":
+        base = env.get("RAG_ANTHROPIC_BASE_URL" if api == "anthropic" else "RAG_OPENAI_BASE_URL")
+    if not model:
+        return {"ok": False, "message": "No model is named."}
+    if api == "local":
+        return {"ok": True, "message": f"The local {model} model needs no endpoint."}
+    if not base:
+        return {"ok": False, "message": "No base URL is set."}
+    ok, why = reachable(base)
+    return {"ok": ok, "message": f"{base} answers; model {model} is named." if ok else why}
+
+
+# ------------------------------------------------------------------------------------ the tunnel
+TUNNEL = {"executable": "", "tunnel_id": "", "organization_id": "", "api_key": "", "active": False,
+          "status": "Not configured."}
+TUNNEL_ACTIONS = []
+
+
+def tunnel_state(_query=None, _body=None):
+    return {"settings": {key: TUNNEL[key] for key in ("executable", "tunnel_id", "organization_id")},
+            "active": TUNNEL["active"], "status": TUNNEL["status"], "has_api_key": bool(TUNNEL["api_key"]),
+            "secret_warning": "The API key is kept in the backend's memory only; set it again after a restart."
+            if TUNNEL["api_key"] else ""}
+
+
+def tunnel_action(action):
+    """The tunnel relays tools to a remote service that cannot be had: configuring, starting and
+    stopping it only change its state, and each is recorded with its arguments and result."""
+    def handler(_query, body):
+        started = time.monotonic()
+        entry = {"id": len(TUNNEL_ACTIONS) + 1, "tool_name": f"tunnel_{action}", "started_at": now(),
+                 "arguments": {**{k: v for k, v in body.items() if k != "api_key"}, "api_key_given": bool(body.get("api_key"))}}
+        if action != "stop":
+            for key in ("executable", "tunnel_id", "organization_id"):
+                if key in body:
+                    TUNNEL[key] = str(body[key] or "").strip()
+            if body.get("api_key"):
+                TUNNEL["api_key"] = body["api_key"]
+        missing = [label for label, ok in (("an executable that exists", os.path.isfile(TUNNEL["executable"]) or shutil.which(TUNNEL["executable"] or "-")),
+                                           ("a tunnel id", TUNNEL["tunnel_id"]), ("an organization id", TUNNEL["organization_id"]),
+                                           ("an API key", TUNNEL["api_key"])) if not ok]
+        if action == "start":
+            TUNNEL["active"] = not missing
+            TUNNEL["status"] = "Active." if not missing else "Cannot start: set " + ", ".join(missing) + "."
+        elif action == "stop":
+            TUNNEL.update(active=False, status="Stopped.")
+        elif not TUNNEL["active"]:
+            TUNNEL["status"] = "Ready to start." if not missing else "Not configured: set " + ", ".join(missing) + "."
+        reply = tunnel_state()
+        entry.update(status="failed" if action == "start" and missing else "completed", completed_at=now(),
+                     elapsed_seconds=round(time.monotonic() - started, 3), result=reply)
+        TUNNEL_ACTIONS.append(entry)
+        return reply
+    return handler
+
+
+def tunnel_history(query, _body):
+    before = int(query.get("before") or len(TUNNEL_ACTIONS) + 1)
+    older = [e for e in reversed(TUNNEL_ACTIONS) if e["id"] < before]
+    entries = older[: max(int(query.get("limit") or 50), 1)]
+    reply = {"total": len(TUNNEL_ACTIONS), "entries": [{k: e[k] for k in ("id", "tool_name", "status", "started_at", "elapsed_seconds")} for e in entries]}
+    if len(older) > len(entries):
+        reply["next_before"] = entries[-1]["id"]
+    return reply
+
+
+def tunnel_entry(_query, _body, entry_id):
+    return found(find(TUNNEL_ACTIONS, "id", int(entry_id) if entry_id.isdigit() else None), "Tunnel action")
+
+
+# ----------------------------------------------------------------------------------------- usage
+def token_usage(query, _body):
+    """Sums the stored chat turns' metrics, of all chats or of one, with one chat stage per model; the
+    stand-in's token counts are estimated from words, so every request counts as estimated."""
+    chats = [found(find(CHATS, "id", query["chat_id"]), "Chat")] if query.get("chat_id") else CHATS
+
+    def usage():
+        return {"input_tokens": 0, "output_tokens": 0, "total_tokens": 0, "request_count": 0,
+                "prompt_processing_seconds": 0.0, "generation_seconds": 0.0, "prompt_rate_estimated": True,
+                "generation_rate_estimated": True, "reported_usage_requests": 0, "estimated_usage_requests": 0}
+
+    def turns():
+        return {"chat_count": 0, "turn_count": 0, "tracked_turn_count": 0, "legacy_turn_count": 0}
+
+    totals, stages, summaries = {**usage(), **turns()}, {}, {}
+    for chat in chats:
+        models = set()
+        for log in chat["logs"]:
+            metrics = log.get("metrics") or {}
+            model = metrics.get("model") or "stand-in"
+            models.add(model)
+            for row in (totals, summaries.setdefault(model, turns())):
+                row["turn_count"] += 1
+                row["tracked_turn_count" if metrics else "legacy_turn_count"] += 1
+            if not metrics:
+                continue
+            for row in (totals, stages.setdefault(model, {"stage_id": "chat", "title": "Chat model", "model": model, **usage()})):
+                for key in ("input_tokens", "output_tokens", "total_tokens"):
+                    row[key] += int(metrics.get(key) or 0)
+                row["request_count"] += int(metrics.get("model_rounds") or 0)
+                row["estimated_usage_requests"] += int(metrics.get("model_rounds") or 0)
+                for key in ("prompt_processing_seconds", "generation_seconds"):
+                    row[key] = round(row[key] + float(metrics.get(key) or 0), 3)
+        totals["chat_count"] += bool(chat["logs"])
+        for model in models:
+            summaries[model]["chat_count"] += 1
+    return {**totals, "models": sorted(stages), "stages": list(stages.values()), "model_summaries": summaries}
+
+
+# -------------------------------------------------------------------------------------- channels
+CHANNELS = {name: {"status": "disconnected", "detail": "", "settings": {}, "api_hash": ""} for name in ("whatsapp", "telegram")}
+CHANNEL_PERMISSIONS = {"send_enabled": False}
+
+
+def channels_report(_query=None, _body=None):
+    """WhatsApp and Telegram cannot be had: each channel is a plain state machine over its settings."""
+    return {"send_enabled": CHANNEL_PERMISSIONS["send_enabled"], "channels": [
+        {"channel": name, "status": c["status"], "detail": c["detail"],
+         "settings": {**c["settings"], "has_api_hash": bool(c["api_hash"])},
+         "support_installed": bool(c["settings"].get("node_path")) and bool(
+             os.path.isfile(c["settings"]["node_path"]) or shutil.which(c["settings"]["node_path"]))}
+        for name, c in CHANNELS.items()]}
+
+
+def channel_action(_query, body, name, action):
+    channel = CHANNELS.get(name)
+    if channel is None:
+        raise ApiError(404, f"Unknown channel: {name}")
+    if body.get("node_path"):
+        channel["settings"]["node_path"] = body["node_path"].strip()
+    installed = next(c["support_installed"] for c in channels_report()["channels"] if c["channel"] == name)
+    if action == "setup":
+        channel["detail"] = "Support is installed." if installed else f"Node.js was not found at '{body.get('node_path')}'."
+    elif action == "connect" and name == "whatsapp":
+        if not installed:
+            raise ApiError(400, "Install WhatsApp support first: Node.js was not found.")
+        channel.update(status="connected", detail="Linked.")
+    elif action == "connect":
+        channel["settings"]["api_id"] = str(body.get("api_id") or "").strip() or channel["settings"].get("api_id", "")
+        channel["api_hash"] = str(body.get("api_hash") or "").strip() or channel["api_hash"]
+        if not channel["settings"]["api_id"] or not channel["api_hash"]:
+            raise ApiError(400, "Telegram needs an API id and an API hash.")
+        channel.update(status="password_required", detail="Enter the account's two-step verification password.")
+    elif action == "password" and name == "telegram":
+        if channel["status"] != "password_required" or not body.get("password"):
+            raise ApiError(400, "No password is awaited, or the password is empty.")
+        channel.update(status="connected", detail="Signed in.")
+    elif action == "disconnect":
+        channel.update(status="disconnected", detail="")
+        if body.get("forget"):
+            channel.update(settings={}, api_hash="")
+    else:
+        raise ApiError(404, f"No such endpoint: POST /channels/{name}/{action}")
+    return channels_report()
+
+
+def channel_permissions(_query, body):
+    CHANNEL_PERMISSIONS["send_enabled"] = bool(body.get("send_enabled"))
+    return channels_report()
+
+
+# -------------------------------------------------------------------------- Community sign-in
+VERIFICATIONS = {}
+
+
+def start_verification(_query, body):
+    """The browser check of a Community sign-in is a service that cannot be had: the first poll of a
+    session completes it with a fresh random token, until it expires or is cancelled."""
+    if body.get("action") not in ("login", "signup"):
+        raise ApiError(400, "The action must be login or signup.")
+    verification_id = new_id()
+    expires = datetime.now(timezone.utc) + timedelta(minutes=5)
+    VERIFICATIONS[verification_id] = {"expires": expires, "token": None, "cancelled": False}
+    return {"verification_id": verification_id, "expires_at": expires.isoformat(),
+            "url": f"https://studio.brivedex.example/auth-verify.html?id={verification_id}"}
+
+
+def verification_result(_query, body):
+    session = found(VERIFICATIONS.get(body.get("verification_id")), "Verification")
+    if session["cancelled"] or datetime.now(timezone.utc) > session["expires"]:
+        return {"status": "expired"}
+    session["token"] = session["token"] or secrets.token_urlsafe(32)
+    return {"status": "complete", "token": session["token"]}
+
+
+def cancel_verification(_query, body):
+    session = VERIFICATIONS.get(body.get("verification_id"))
+    if session is not None:
+        session["cancelled"] = True
+    return {"cancelled": session is not None}
+
+
+# ---------------------------------------------------------------------------------------- routes
 def list_chats(_query, _body):
     group = ACTIVE["group"]
     return {"chats": [chat_summary(c) for c in reversed(in_group(CHATS, group))], "active_chat_id": ACTIVE_CHAT.get(group)}
@@ -1207,6 +1508,15 @@ ROUTES = {
     ("GET", "cron/jobs"): list_jobs, ("POST", "cron/jobs"): save_job,
     ("GET", "cron/runs"): lambda q, b: {"runs": page(run_rows(q), q, 50)},
     ("GET", "stacks/data"): stack_data, ("POST", "stacks/delete"): delete_stack,
+    ("GET", "tools"): list_tools, ("POST", "tools/settings"): tool_settings, ("POST", "mcp/config"): mcp_config,
+    ("POST", "model-settings/test"): test_model_settings,
+    ("GET", "tunnel"): tunnel_state, ("POST", "tunnel/config"): tunnel_action("config"),
+    ("POST", "tunnel/start"): tunnel_action("start"), ("POST", "tunnel/stop"): tunnel_action("stop"),
+    ("GET", "tunnel/history"): tunnel_history, ("GET", "token-usage"): token_usage,
+    ("GET", "channels"): channels_report, ("POST", "channels/permissions"): channel_permissions,
+    ("POST", "community/verification/start"): start_verification,
+    ("POST", "community/verification/result"): verification_result,
+    ("POST", "community/verification/cancel"): cancel_verification,
 }
 # Routes with ids in the path: each {id} matches one segment and is handed on after query and body.
 ID_ROUTES = {
@@ -1221,9 +1531,13 @@ ID_ROUTES = {
     ("POST", "cron/jobs/{id}/stop"): stop_job,
     ("GET", "cron/jobs/{id}/runs"): lambda q, b, job_id: {"runs": page(run_rows(q, job_id), q, 50)},
     ("GET", "cron/runs/{id}"): get_cron_run,
+    ("GET", "tunnel/history/{id}"): tunnel_entry,
+    ("POST", "channels/{id}/{id}"): channel_action,
 }
 # Long calls run outside LOCK and take it themselves, so polls and stop requests are answered meanwhile.
-UNLOCKED = {("POST", "chat"), ("POST", "scripts/run"), ("POST", "plays/run"), ("POST", "cron/jobs/{id}/run")}
+# So do the calls that wait on a TCP connection; they take LOCK for what they read or store.
+UNLOCKED = {("POST", "chat"), ("POST", "scripts/run"), ("POST", "plays/run"), ("POST", "cron/jobs/{id}/run"),
+            ("GET", "status"), ("POST", "mcp/config"), ("POST", "model-settings/test")}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -1286,6 +1600,10 @@ def main():
     port = parser.parse_args().port
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     threading.Thread(target=scheduler, daemon=True).start()
+    # The first RAG_DEFAULT_GROUP line of the .env is the one the app rewrites.
+    ACTIVE["group"] = next((v.strip() for k, v in env_pairs() if k == "RAG_DEFAULT_GROUP"), "") or "main"
+    GROUPS.clear()
+    GROUPS.add(ACTIVE["group"])
     print(f"Backend stand-in listening on http://127.0.0.1:{port}/", flush=True)
     server.serve_forever()
 
