@@ -28,6 +28,7 @@ import sys
 import tempfile
 import threading
 import time
+import urllib.request
 import uuid
 import zoneinfo
 from datetime import datetime, timedelta, timezone
@@ -1058,6 +1059,15 @@ def reachable(url, seconds=2):
         return False, f"Could not reach {parsed.hostname}:{parsed.port or ''}: {error}"
 
 
+def model_listed(base, model):
+    """Whether an OpenAI-compatible endpoint lists the model under GET models; None when it cannot tell."""
+    try:
+        with urllib.request.urlopen(base.rstrip("/") + "/models", timeout=2) as reply:
+            return model in [row.get("id") for row in json.load(reply).get("data", [])]
+    except (OSError, ValueError, AttributeError):
+        return None
+
+
 def status(_query, _body):
     env = dict(env_pairs())
     api = env.get("RAG_LLM_API") or "openai"
@@ -1065,6 +1075,7 @@ def status(_query, _body):
     llm = {"provider": api, "reachable": bool(base) and reachable(base)[0]}
     if env.get("RAG_LLM_MODEL"):
         llm["model"] = env["RAG_LLM_MODEL"]
+        llm["model_listed"] = model_listed(base, llm["model"]) if llm["reachable"] and api == "openai" else None
     with LOCK:
         return {"status": "ok", "version": "stand-in", "database": "memory", "databases": {"memory": "in-process"},
                 "active_group": ACTIVE["group"], "llm": llm,
