@@ -30,8 +30,11 @@ namespace ZenbeRa.Windows.Pages;
 
 public sealed partial class ChatPage : Page
 {
+    private static ApiClient? ConnectedClient => App.Backend.State == BackendState.Running ? App.Backend.Client : null;
     /// <summary>Null while the backend is not running; then the page stays offline.</summary>
     private ApiClient? _client;
+    /// <summary>The empty state's texts from the XAML, shown again once a backend is connected.</summary>
+    private readonly string _emptyTitle, _emptyMessage;
     private ChatFilesComposer? _composer;
     private readonly DispatcherTimer _pollTimer = new() { Interval = TimeSpan.FromMilliseconds(350) };
     /// <summary>The chat shown; null until the backend reports an active chat or a send creates one.</summary>
@@ -79,9 +82,6 @@ public sealed partial class ChatPage : Page
         };
         UpdateEmptyState();
     }
-
-    private static ApiClient? ConnectedClient => App.Backend.State == BackendState.Running ? App.Backend.Client : null;
-    private readonly string _emptyTitle, _emptyMessage;
 
     /// <summary>
     /// Takes a backend's client: with none the page shows its offline state, with one it builds
