@@ -1267,13 +1267,16 @@ CHANNELS = {name: {"status": "disconnected", "detail": "", "settings": {}, "api_
 CHANNEL_PERMISSIONS = {"send_enabled": False}
 
 
+def support_installed(channel):
+    node = channel["settings"].get("node_path")
+    return bool(node) and bool(os.path.isfile(node) or shutil.which(node))
+
+
 def channels_report(_query=None, _body=None):
     """WhatsApp and Telegram cannot be had: each channel is a plain state machine over its settings."""
     return {"send_enabled": CHANNEL_PERMISSIONS["send_enabled"], "channels": [
         {"channel": name, "status": c["status"], "detail": c["detail"],
-         "settings": {**c["settings"], "has_api_hash": bool(c["api_hash"])},
-         "support_installed": bool(c["settings"].get("node_path")) and bool(
-             os.path.isfile(c["settings"]["node_path"]) or shutil.which(c["settings"]["node_path"]))}
+         "settings": {**c["settings"], "has_api_hash": bool(c["api_hash"])}, "support_installed": support_installed(c)}
         for name, c in CHANNELS.items()]}
 
 
@@ -1283,7 +1286,7 @@ def channel_action(_query, body, name, action):
         raise ApiError(404, f"Unknown channel: {name}")
     if body.get("node_path"):
         channel["settings"]["node_path"] = body["node_path"].strip()
-    installed = next(c["support_installed"] for c in channels_report()["channels"] if c["channel"] == name)
+    installed = support_installed(channel)
     if action == "setup":
         channel["detail"] = "Support is installed." if installed else f"Node.js was not found at '{body.get('node_path')}'."
     elif action == "connect" and name == "whatsapp":
