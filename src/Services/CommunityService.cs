@@ -24,7 +24,9 @@ namespace ZenbeRa.Windows.Services;
 /// </summary>
 public sealed partial class CommunityService : IDisposable
 {
-    internal static readonly Uri BaseUri = new("https://your-project-ref.supabase.co/");
+    /// <summary>RAG_COMMUNITY_URL when that environment variable is set (a local server), else the project's address.</summary>
+    internal static Uri BaseUri => new(Environment.GetEnvironmentVariable("RAG_COMMUNITY_URL") is { Length: > 0 } url
+        ? url : "https://your-project-ref.supabase.co/");
     internal const string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
     private const string SignupRedirect = "https://community-site.example/";
     /// <summary>
