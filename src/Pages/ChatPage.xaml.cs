@@ -9,8 +9,9 @@
  * the turn saved a Flow, the Flows are refreshed. The client is taken when the page is made and
  * again when the backend turns Running while the page is loaded, and checked after each await, so
  * replies from a replaced backend are dropped; with no backend the page shows an offline state. A
- * chat opened while its last turn still runs is polled until that record completes. The files
- * strip (ChatFilesComposer) sits under the input box and shares the busy state of a turn.
+ * chat opened while its last turn still runs is polled until that record completes, and Send
+ * waits for it as for the page's own turn. The files strip (ChatFilesComposer) sits under the
+ * input box and shares the busy state of a turn.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -47,7 +48,7 @@ public sealed partial class ChatPage : Page
     private bool _loaded;
     /// <summary>Each load takes a number; only the newest may fill the messages.</summary>
     private int _loadVersion;
-    /// <summary>The turn being polled: its chat, request id and assistant message.</summary>
+    /// <summary>The turn being polled: its chat, request id and assistant message. Send waits while it is set.</summary>
     private (string ChatId, string RequestId, ChatMessageViewModel Assistant)? _activeTurn;
 
     public ObservableCollection<ChatMessageViewModel> Messages { get; } = [];
@@ -140,6 +141,9 @@ public sealed partial class ChatPage : Page
             if (activeId is null)
             {
                 _chatId = null;
+                _activeTurn = null;
+                _pollTimer.Stop();
+                UpdateSendState();
                 Messages.Clear();
                 ChatTitle.Text = "New chat";
                 UpdateEmptyState();
@@ -181,6 +185,7 @@ public sealed partial class ChatPage : Page
             _activeTurn = (chatId, requestId, Messages[^1]);
             _pollTimer.Start();
         }
+        UpdateSendState();
         _ = _composer?.ReloadAsync();
     }
 
@@ -219,12 +224,12 @@ public sealed partial class ChatPage : Page
     private void InputBox_TextChanged(object sender, TextChangedEventArgs e) => UpdateSendState();
 
     private void UpdateSendState() =>
-        SendButton.IsEnabled = _client is not null && !_sending && !_filesBusy && !string.IsNullOrWhiteSpace(InputBox.Text);
+        SendButton.IsEnabled = _client is not null && !_sending && _activeTurn is null && !_filesBusy && !string.IsNullOrWhiteSpace(InputBox.Text);
 
     private async Task SendAsync()
     {
         var message = InputBox.Text.Trim();
-        if (_client is not { } client || _sending || _filesBusy || message.Length == 0) return;
+        if (_client is not { } client || _sending || _activeTurn is not null || _filesBusy || message.Length == 0) return;
         _sending = true;
         // A load still in flight must not replace the turn's messages when it returns.
         _loadVersion++;
@@ -315,6 +320,7 @@ public sealed partial class ChatPage : Page
             {
                 _activeTurn = null;
                 _pollTimer.Stop();
+                UpdateSendState();
             }
             ScrollToEnd();
         }
