@@ -313,16 +313,19 @@ public sealed partial class MainWindow : Window
         {
             Title = "ZenbeRa — Backend setup";
             ContentFrame.Content = new SetupPage();
+            string? failure = null;
             try { await App.Backend.InitializeAsync(); }
             catch (Exception ex) when (!CrashGuard.IsFatal(ex))
             {
                 App.WriteCrashLog("Backend.InitializeAsync", ex);
-                SidebarBackendStatusText.Text = "Backend unavailable: " + ex.Message;
+                SidebarBackendStatusText.Text = failure = "Backend unavailable: " + ex.Message;
             }
             // The state is read after InitializeAsync whether or not it threw, so a failed start
-            // leaves _backendReady false and the footer shows the failure.
+            // leaves _backendReady false and the footer shows the failure; the detailed message
+            // then replaces the generic status text.
             _backendReady = App.Backend.State == BackendState.Running;
             UpdateBackendStatus();
+            if (failure is not null) SidebarBackendStatusText.Text = failure;
             if (_backendReady)
             {
                 // The chat list is loaded before leaving SetupPage, and the page only switches to
@@ -969,9 +972,9 @@ public sealed partial class MainWindow : Window
         finally
         {
             _switchingStack = false;
-            // The buttons are enabled again whenever a backend client exists, whether the switch
+            // The buttons are enabled again whenever the backend is ready, whether the switch
             // worked or not.
-            GroupBox.IsEnabled = MemoryGroupCompactButton.IsEnabled = App.Backend.Client is not null;
+            GroupBox.IsEnabled = MemoryGroupCompactButton.IsEnabled = _backendReady;
         }
     }
 

@@ -29,6 +29,8 @@ public sealed class CronJobViewModel : INotifyPropertyChanged
     public string TargetName { get; init; } = "";
     public string CronExpression { get; init; } = "";
     public string TimeZone { get; init; } = "";
+    /// <summary>The saved script arguments, one per entry; empty for Plays.</summary>
+    public string[] Args { get; init; } = [];
     public bool Enabled { get => _enabled; init => _enabled = value; }
     public bool EventJob { get; init; }
     public bool KeepActive { get; init; }

@@ -247,6 +247,9 @@ public sealed partial class CronJobsPage : Page
             return;
         }
         _loading = true;
+        // The client this load starts with. If the backend replaces it meanwhile, the reload that
+        // Backend_StateChanged asked for returned at once, so this load runs again at the end.
+        var client = _client;
         try
         {
             CountText.Text = "Loading Cron Jobs…";
@@ -274,6 +277,7 @@ public sealed partial class CronJobsPage : Page
                         TargetName = ReadString(row, "target_name", ReadString(row, "target_id")),
                         CronExpression = ReadString(row, "cron_expression", "0 9 * * 1-5"),
                         TimeZone = ReadString(row, "timezone", "Asia/Kolkata"),
+                        Args = (row["args"] as JsonArray ?? []).Select(arg => arg?.ToString() ?? "").ToArray(),
                         Enabled = ReadBool(row, "enabled", true),
                         EventJob = ReadString(row, "trigger_mode") == "event",
                         KeepActive = ReadBool(row, "keep_active"),
@@ -293,9 +297,8 @@ public sealed partial class CronJobsPage : Page
             _changingSelection = false;
             if (selected is not null) ShowJob(selected);
             else NewEditor(focus: false);
-            // Replaces ApplyFilter's count text, so right after a reload the total is shown even
-            // while a filter is active.
-            CountText.Text = $"{_jobs.Count} job(s) in this stack";
+            // ApplyFilter's count text stays while a filter is active, so it matches the list.
+            if (FilterBox.Text.Trim().Length == 0) CountText.Text = $"{_jobs.Count} job(s) in this stack";
             ClearMessage();
         }
         catch (Exception ex)
@@ -304,6 +307,7 @@ public sealed partial class CronJobsPage : Page
             CountText.Text = "Unable to load Cron Jobs";
         }
         finally { _loading = false; }
+        if (_pageLoaded && !ReferenceEquals(client, _client)) await LoadAsync();
     }
 
     /// <summary>
@@ -482,9 +486,9 @@ public sealed partial class CronJobsPage : Page
         ScheduleBox.Text = job.CronExpression;
         TimeZoneBox.Text = job.TimeZone;
         EnabledBox.IsChecked = job.Enabled;
-        // Arguments are not stored on the view model, so the box starts empty and a save sends
-        // only what is typed here.
-        ArgumentsBox.Text = "";
+        // The saved arguments are shown one per line, so a save that leaves the box alone keeps
+        // them.
+        ArgumentsBox.Text = string.Join("\n", job.Args);
         IdText.Text = $"Job ID: {job.JobId}  ·  Target: {job.TargetTypeLabel} · {job.TargetId}";
         StatusText.Text = job.StatusLabel + " · Last result: " + job.LastStatus;
         HistoryBox.Text = "Last run: " + (string.IsNullOrWhiteSpace(job.LastRunAt) ? "Never" : job.LastRunAt) + "\nNext scheduled run: " + job.NextRunAt;
@@ -602,9 +606,9 @@ public sealed partial class CronJobsPage : Page
         try
         {
             SetBusy(true); StatusText.Text = "Saving schedule…";
-            // One argument per line. Carriage returns are stripped so CRLF text splits cleanly;
-            // empty lines are dropped, but whitespace-only lines are kept.
-            var args = ArgumentsBox.Text.Replace("\r", "").Split('\n').Where(s => s.Length > 0).ToArray();
+            // One argument per line. A WinUI TextBox ends lines with "\r", so "\r\n" and "\r" both
+            // count as line breaks; empty lines are dropped, but whitespace-only lines are kept.
+            var args = ArgumentsBox.Text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n').Where(s => s.Length > 0).ToArray();
             // Schedule and time zone are sent even in event mode, and args is an empty array for
             // Plays.
             var payload = new Dictionary<string, object?>

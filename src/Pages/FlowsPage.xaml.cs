@@ -187,11 +187,11 @@ public sealed partial class FlowsPage : Page
     private void OnFlowsRefreshRequested()
     {
         // The refresh event may be raised from any thread, so the load is marshalled onto the UI
-        // thread. A request that arrives mid-load is dropped here, not queued. The task is
-        // discarded because LoadAsync catches its own non-fatal errors.
+        // thread. A request that arrives mid-load is queued by LoadAsync for one follow-up pass.
+        // The task is discarded because LoadAsync catches its own non-fatal errors.
         DispatcherQueue.TryEnqueue(() =>
         {
-            if (_pageLoaded && !_isLoading) _ = LoadAsync();
+            if (_pageLoaded) _ = LoadAsync();
         });
     }
 

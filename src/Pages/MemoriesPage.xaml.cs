@@ -125,7 +125,8 @@ public sealed partial class MemoriesPage : Page
             }
 
             ApplyFilter();
-            CountText.Text = $"{_memories.Count} memories";
+            // ApplyFilter's count text stays while a filter is active, so it matches the list.
+            if (FilterBox.Text.Trim().Length == 0) CountText.Text = $"{_memories.Count} memories";
             HideError();
             var selected =
                 _memories.FirstOrDefault(m => m.Id == selectedId) ?? _memories.FirstOrDefault();
@@ -357,12 +358,13 @@ public sealed partial class MemoriesPage : Page
                     if (entity)
                     {
                         // Deleting an entity also deletes every fact whose source or target text
-                        // equals the entity's current name. ToList takes a snapshot because
-                        // factRows shrinks inside the loop.
+                        // equals the entity's current name; a blank name deletes no facts, as in
+                        // the rename handler. ToList takes a snapshot because factRows shrinks
+                        // inside the loop.
                         var name = boxes["name"].Text;
                         foreach (
                             var fact in factRows
-                                .Where(f => f["source"].Text == name || f["target"].Text == name)
+                                .Where(f => name.Length > 0 && (f["source"].Text == name || f["target"].Text == name))
                                 .ToList()
                         )
                         {

@@ -16,6 +16,9 @@ namespace ZenbeRa.Windows.Pages
 
         private string _editingId;
 
+        // True while the prompt file exists but could not be read, so a save cannot overwrite it.
+        private bool _loadFailed;
+
         private readonly global::System.Collections.ObjectModel.ObservableCollection<global::ZenbeRa.Windows.Models.PromptItemViewModel> _prompts = new();
 
         private readonly string _filePath = global::System.IO.Path.Combine(
@@ -42,12 +45,14 @@ namespace ZenbeRa.Windows.Pages
                 foreach (var p in loaded.OrderBy(p => p.Title, StringComparer.CurrentCultureIgnoreCase)) _prompts.Add(p);
                 RefreshFilter();
                 StatusText.Text = $"{_prompts.Count} saved prompt(s)";
+                _loadFailed = false;
             }
-            catch (Exception ex) { StatusText.Text = "Could not load prompts: " + ex.Message; }
+            catch (Exception ex) { _loadFailed = true; StatusText.Text = "Could not load prompts: " + ex.Message; }
         }
 
         private void SaveAll()
         {
+            if (_loadFailed) throw new InvalidOperationException("the saved prompts could not be read, so saving would overwrite them. Fix or move " + _filePath + ", then reopen this page.");
             Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
             File.WriteAllText(_filePath, JsonSerializer.Serialize(
                 _prompts.OrderBy(p => p.Title, StringComparer.CurrentCultureIgnoreCase),

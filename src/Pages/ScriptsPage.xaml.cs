@@ -105,7 +105,8 @@ public sealed partial class ScriptsPage : Microsoft.UI.Xaml.Controls.Page
             _changingSelection = false;
             if (selected is not null) await ShowScriptAsync(selected);
             else NewEditor(focus: false);
-            CountText.Text = $"{_scripts.Count} script(s) in this stack";
+            // ApplyFilter's count text stays while a filter is active, so it matches the list.
+            if (FilterBox.Text.Trim().Length == 0) CountText.Text = $"{_scripts.Count} script(s) in this stack";
             ClearMessage();
         }
         catch (Exception ex) { ShowMessage(ex.Message); CountText.Text = "Unable to load scripts"; }
@@ -171,12 +172,15 @@ public sealed partial class ScriptsPage : Microsoft.UI.Xaml.Controls.Page
         try
         {
             var detail = await WorkspaceTools.CallAsync(_client, "read_script", new { script_id = script.ScriptId, group_id = WorkspaceTools.DefaultGroup });
+            // A reply that arrives after another script or the new-script editor was opened is
+            // dropped, so it cannot put this script's code into that editor.
+            if (_selectedScriptId != script.ScriptId) return;
             CodeBox.Text = ReadString(detail["script"], "code");
             // "found" defaults to true, so a response without that key raises no message; a
             // missing "script" object leaves the code box empty.
             if (!ReadBool(detail, "found", true)) ShowMessage("Script not found. Refresh the list and try again.");
         }
-        catch (Exception ex) { CodeBox.Text = ""; ShowMessage(ex.Message); }
+        catch (Exception ex) { if (_selectedScriptId == script.ScriptId) { CodeBox.Text = ""; ShowMessage(ex.Message); } }
     }
 
     private void NewScript_Click(object sender, RoutedEventArgs e)
@@ -222,11 +226,12 @@ public sealed partial class ScriptsPage : Microsoft.UI.Xaml.Controls.Page
         {
             SetBusy(true); StatusText.Text = "Saving script…";
             // All text fields except the code are trimmed, so indentation and trailing newlines in
-            // the code are kept. The timeout is clamped to 1–3600 before it is cast to int.
+            // the code are kept. The timeout is clamped to 1–3600 before it is cast to int; a
+            // cleared box (NaN) sends the default of 30 seconds.
             var payload = new Dictionary<string, object?>
             {
                 ["name"] = NameBox.Text.Trim(), ["description"] = DescriptionBox.Text.Trim(), ["code"] = CodeBox.Text,
-                ["run_command"] = RunCommandBox.Text.Trim(), ["timeout"] = (int)Math.Clamp(TimeoutBox.Value, 1, 3600),
+                ["run_command"] = RunCommandBox.Text.Trim(), ["timeout"] = double.IsNaN(TimeoutBox.Value) ? 30 : (int)Math.Clamp(TimeoutBox.Value, 1, 3600),
                 ["group_id"] = WorkspaceTools.DefaultGroup
             };
             var tool = string.IsNullOrWhiteSpace(_selectedScriptId) ? "create_script" : "update_script";
@@ -309,9 +314,10 @@ public sealed partial class ScriptsPage : Microsoft.UI.Xaml.Controls.Page
         try
         {
             SetBusy(true); StatusText.Text = "Running script…"; OutputBox.Text = "";
-            // CR characters are removed, the text is split on LF and empty lines are dropped; for
-            // example "a\r\n\r\nb" becomes ["a", "b"]. Lines that hold only spaces are kept.
-            var arguments = ArgumentsBox.Text.Replace("\r", "").Split('\n', StringSplitOptions.None).Where(s => s.Length > 0).ToArray();
+            // A WinUI TextBox ends lines with "\r", so "\r\n" and "\r" both become LF; the text is
+            // split on LF and empty lines are dropped; for example "a\r\rb" becomes ["a", "b"].
+            // Lines that hold only spaces are kept.
+            var arguments = ArgumentsBox.Text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n', StringSplitOptions.None).Where(s => s.Length > 0).ToArray();
             var result = await client.PostAsync("scripts/run", new { run_id = run.Item1, script_id = script.ScriptId, args = arguments, group_id = run.Item2 });
             // The full response is shown as indented JSON, whatever fields it has.
             OutputBox.Text = JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true });

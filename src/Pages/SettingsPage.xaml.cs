@@ -293,9 +293,9 @@ public sealed partial class SettingsPage : Page
                     // exists.
                     var parts = Regex.Matches(server["command"]!.ToString(), "\"[^\"]*\"|'[^']*'|\\S+").Select(m => m.Value.Trim('"', '\'')).ToArray();
                     config["command"] = parts[0]; config["args"] = new JsonArray(parts.Skip(1).Select(p => (JsonNode)JsonValue.Create(p)!).ToArray());
-                    // Prefers "cwd", then workingDirectory; a blank directory is left out of the
-                    // output.
-                    var directory = server["cwd"]?.ToString() ?? server["workingDirectory"]?.ToString();
+                    // Prefers "cwd", then workingDirectory, then working_directory; a blank
+                    // directory is left out of the output.
+                    var directory = server["cwd"]?.ToString() ?? server["workingDirectory"]?.ToString() ?? server["working_directory"]?.ToString();
                     if (!string.IsNullOrWhiteSpace(directory)) config["cwd"] = directory;
                 }
                 else { config["url"] = server["url"]?.DeepClone(); config["type"] = server["transport"]?.ToString() == "sse" ? "sse" : "http"; }

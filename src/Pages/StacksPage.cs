@@ -41,6 +41,10 @@ public sealed class StacksPage:Page
  /// after the page unloads.
  /// </summary>
  bool _busy,_dialogOpen,_pageLoaded;
+ /// <summary>
+ /// Bumped by each LoadAsync; a load that a newer one overtook stops adding rows.
+ /// </summary>
+ int _loadVersion;
  CancellationTokenSource? _pageCts;
 
  public StacksPage(Func<string,Task> select)
@@ -58,7 +62,9 @@ public sealed class StacksPage:Page
   Content=new ScrollViewer{Content=_root};
   // The previous source was cancelled on Unloaded and is disposed here before a fresh one is made
   // for this visit.
-  Loaded+=async(_,_)=>{_pageLoaded=true;_pageCts?.Dispose();_pageCts=new();await LoadAsync();};
+  // Controls that an operation's finally left disabled because the page had unloaded are enabled
+  // again, unless that operation is still running.
+  Loaded+=async(_,_)=>{_pageLoaded=true;SetActionsEnabled(!_busy);_pageCts?.Dispose();_pageCts=new();await LoadAsync();};
   // Cancelling stops requests given this token (saved results, delete, tools); the stacks list
   // request in LoadAsync takes no token.
   Unloaded+=(_,_)=>{_pageLoaded=false;_pageCts?.Cancel();};
@@ -69,9 +75,11 @@ public sealed class StacksPage:Page
  {
   // Without a backend the current rows are left as they are.
   if(App.Backend.Client is not {} client){_error.Text="Start the backend to manage Stacks.";return;}
+  var version=++_loadVersion;
   try
   {
    var response=await client.GetAsync("stacks");
+   if(version!=_loadVersion)return;
    // Clearing only after the fetch succeeds means a failed refresh keeps the old rows and just
    // shows the error.
    _rows.Children.Clear();_activityViews.Clear();_operationButtons.Clear();_error.Text="";
@@ -118,6 +126,7 @@ public sealed class StacksPage:Page
     // This is awaited inside the loop, so rows after an expanded one appear only once its saved
     // results arrive.
     if(_expanded.Contains(name))await LoadSavedResultsAsync(name,details);
+    if(version!=_loadVersion)return;
    }
   }
   catch(Exception e){_error.Text=e.Message;}
@@ -206,6 +215,8 @@ public sealed class StacksPage:Page
    if(await ShowDialogSafeAsync(dialog)!=ContentDialogResult.Primary)return;
    _runningStack=stack;UpdateActionStatus(stack,"Running: Deleting stack…",true);
    var response=await client.PostAsync("stacks/delete",new {group_id=stack},_pageCts?.Token??CancellationToken.None);
+   // The deleted stack's status is dropped, so a new stack of the same name starts without it.
+   _actionStatuses.Remove(stack);
    if(!_pageLoaded)return;
    var active=response["active_stack"]?.ToString();
    // If the reply names an active stack other than the default group, it is switched to through
@@ -283,7 +294,8 @@ public sealed class StacksPage:Page
    if(stack is not null){_expanded.Add(stack);_savedTabs[stack]=name=="build_clusters"?1:0;}
    if(_pageLoaded&&!outer.IsCancellationRequested)await LoadAsync();
   }
-  catch(OperationCanceledException) when(outer.IsCancellationRequested){return;}
+  // Leaving the page ends the wait, so the stored "Running…" status is dropped.
+  catch(OperationCanceledException) when(outer.IsCancellationRequested){if(stack is not null)_actionStatuses.Remove(stack);return;}
   catch(OperationCanceledException)
   {
    _error.Text="The backend did not finish '"+name+"' within 45 seconds.";

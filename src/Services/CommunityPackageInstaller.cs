@@ -190,8 +190,9 @@ public static class CommunityPackageInstaller
         // dependencies, or one whose parent is another block in this package.
         if (plan.Blocks.Any(b=>b.DependencyOriginalIds.Count>0 || b.ParentOriginalId!=null && originalBlocks.Contains(b.ParentOriginalId))) required.Add("update_block");
         if (plan.Scripts.Count > 0) required.Add("delete_script");
-        // Runs before the try block; a failed preflight has created nothing, so no rollback runs.
-        await client.PostAsync("community/import/preflight", new { tools=required }, cancellationToken);
+        // Runs before the try block; a failed preflight, by status or by an "error" in its reply,
+        // has created nothing, so no rollback runs.
+        ThrowToolError(await client.PostAsync("community/import/preflight", new { tools=required }, cancellationToken));
         var knowledgeIds = new Dictionary<string,string>(StringComparer.Ordinal);
         var flowIds = new Dictionary<string,string>(StringComparer.Ordinal);
         var created = new List<CreatedResource>();
