@@ -13,17 +13,12 @@ using System.IO;
 using System.Text.Json;
 using ZenbeRa.Windows.Pages;
 using ZenbeRa.Windows.Services;
-using Microsoft.UI;
 using Microsoft.UI.Dispatching;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using System;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Resources;
-using Windows.Storage;
-using WinRT.Interop;
 
 
 namespace ZenbeRa.Windows;

@@ -6,9 +6,7 @@
  * _epoch is bumped on Loaded and Unloaded, so a load that finishes after the control left or
  * re-entered the tree drops its response.
  */
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using ZenbeRa.Windows.Services;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -8,17 +8,13 @@
  * passes the current values to the buffer, and Unloaded pauses it and stops later changes from
  * reaching it.
  */
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using ZenbeRa.Windows.Models;
-using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
-using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace ZenbeRa.Windows.Controls;
 

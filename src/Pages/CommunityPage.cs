@@ -8,16 +8,11 @@
  * bar. Sign-in and sign-up first obtain a browser verification proof by polling the backend.
  */
 using System.Collections.ObjectModel;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using ZenbeRa.Windows.Models;
 using ZenbeRa.Windows.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.System;
 
 namespace ZenbeRa.Windows.Pages;
 

@@ -14,7 +14,6 @@ using ZenbeRa.Windows.Services;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 
 namespace ZenbeRa.Windows.Pages;
 

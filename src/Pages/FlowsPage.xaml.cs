@@ -11,7 +11,6 @@
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
-using System.Windows.Input;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -19,8 +18,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using ZenbeRa.Windows.Models;
 using ZenbeRa.Windows.Services;
-using Window = Microsoft.UI.Xaml.Window;
-using Brush = Microsoft.UI.Xaml.Media.Brush;
 using SolidColorBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using VirtualKey = global::Windows.System.VirtualKey;
 using VisualTreeHelper = Microsoft.UI.Xaml.Media.VisualTreeHelper;

@@ -14,11 +14,8 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using ZenbeRa.Windows.Models;
 using ZenbeRa.Windows.Services;
-using Microsoft.UI;
-using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
 using Windows.ApplicationModel.DataTransfer;
 
 namespace ZenbeRa.Windows.Pages;

@@ -13,7 +13,6 @@ using System.Text.Json.Nodes;
 using ZenbeRa.Windows.Models;
 using ZenbeRa.Windows.Services;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Input;
 
 namespace ZenbeRa.Windows.Pages;
 

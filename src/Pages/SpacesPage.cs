@@ -7,7 +7,6 @@
  * loads and actions drop their results instead of overwriting newer state.
  */
 using System.Net.Http;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using ZenbeRa.Windows.Services;
 using Microsoft.UI.Text;

@@ -1,9 +1,6 @@
 /*
  * Lists the lifecycle states the launcher reports for the local backend.
  */
-using System.Net.Http.Headers;
-using System.IO.Compression;
-using System.Text.Json;
 
 namespace ZenbeRa.Windows.Services;
 

@@ -9,12 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
