@@ -642,15 +642,15 @@ public sealed partial class CronJobsPage : Page
         if (_busy || _client is not { } client || string.IsNullOrWhiteSpace(_selectedJobId)) return;
         // A fresh run id is generated here and sent with the request, so Stop can name this run
         // while it is still in progress.
-        var manual = (_selectedJobId, Guid.NewGuid().ToString(), WorkspaceTools.DefaultGroup, client);
+        var manual = (JobId: _selectedJobId, RunId: Guid.NewGuid().ToString(), Group: WorkspaceTools.DefaultGroup, Client: client);
         // Set before SetBusy, so SetBusy disables JobsList and the selection stays on this job
         // while it runs.
         _manualRun = manual;
         try
         {
             SetBusy(true); StatusText.Text = "Running job…";
-            var encoded = Uri.EscapeDataString(manual.Item1);
-            var result = await client.PostAsync($"cron/jobs/{encoded}/run", new { group_id = manual.Item3, run_id = manual.Item2 });
+            var encoded = Uri.EscapeDataString(manual.JobId);
+            var result = await client.PostAsync($"cron/jobs/{encoded}/run", new { group_id = manual.Group, run_id = manual.RunId });
             // Cleared as soon as the run returns, so Stop turns off and history refreshes while
             // the result dialog is open.
             _manualRun = null; UpdateRunButtons(); await LoadHistoryAsync();

@@ -194,16 +194,16 @@ public sealed partial class LogsPage : Page
             });
             if (detail["completed_at"] is not null)
                 panel.Children.Add(new TextBlock { Text = "Completed: " + detail["completed_at"], TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap });
-            foreach (var field in new[] { ("arguments", "Inputs"), ("result", "Result") })
+            foreach (var field in new (string Key, string Header)[] { ("arguments", "Inputs"), ("result", "Result") })
             {
-                var payload = detail[field.Item1]?.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }) ?? "null";
+                var payload = detail[field.Key]?.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }) ?? "null";
                 // Caps each payload at 60,000 characters before it goes into a TextBox. A
                 // 75,000-character result shows its first 60,000 characters plus a truncation
                 // note. A field missing from the detail shows as the text null.
                 if (payload.Length > 60_000) payload = payload[..60_000] + "\n… truncated in view";
                 panel.Children.Add(new TextBox
                 {
-                    Header = field.Item2,
+                    Header = field.Header,
                     Text = payload,
                     IsReadOnly = true,
                     AcceptsReturn = true,

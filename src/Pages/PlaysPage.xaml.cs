@@ -406,7 +406,7 @@ public sealed partial class PlaysPage : Page
         if (string.IsNullOrWhiteSpace(SourceBox.Text)) { ShowMessage("Program source is empty."); return; }
         // Each run gets a fresh id, sent as run_id, so the trace poll and Stop address exactly
         // this run.
-        var active = (Guid.NewGuid(), WorkspaceTools.DefaultGroup, _client);
+        var active = (Id: Guid.NewGuid(), Group: WorkspaceTools.DefaultGroup, Client: _client);
         _activeRun = active;
         try
         {
@@ -421,8 +421,8 @@ public sealed partial class PlaysPage : Page
             // Polling starts before the post, so steps appear while the post is still waiting.
             StartTracePolling(active);
             OutputBox.Text = "Waiting for the first step to finish…";
-            var result = await active.Item3.PostAsync("plays/run",
-                new { group_id = active.Item2, run_id = active.Item1, code = SourceBox.Text, timeout_seconds = 300 });
+            var result = await active.Client.PostAsync("plays/run",
+                new { group_id = active.Group, run_id = active.Id, code = SourceBox.Text, timeout_seconds = 300 });
             // A reply that is not an object becomes an empty object. Then ok is false and the
             // summary reads "Failed · s · 0 steps".
             _lastResult = result as JsonObject ?? new JsonObject();

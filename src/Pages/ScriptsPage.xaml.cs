@@ -308,7 +308,7 @@ public sealed partial class ScriptsPage : Microsoft.UI.Xaml.Controls.Page
 
         // _activeRun is set before SetBusy so the Stop button becomes enabled. The finally block
         // clears it together with _stopping and then refreshes the buttons.
-        var run = (Guid.NewGuid(), WorkspaceTools.DefaultGroup, client);
+        var run = (id: Guid.NewGuid(), group: WorkspaceTools.DefaultGroup, client);
         _activeRun = run;
         try
         {
@@ -317,7 +317,7 @@ public sealed partial class ScriptsPage : Microsoft.UI.Xaml.Controls.Page
             // split on LF and empty lines are dropped; for example "a\r\rb" becomes ["a", "b"].
             // Lines that hold only spaces are kept.
             var arguments = ArgumentsBox.Text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n', StringSplitOptions.None).Where(s => s.Length > 0).ToArray();
-            var result = await client.PostAsync("scripts/run", new { run_id = run.Item1, script_id = script.ScriptId, args = arguments, group_id = run.Item2 });
+            var result = await client.PostAsync("scripts/run", new { run_id = run.id, script_id = script.ScriptId, args = arguments, group_id = run.group });
             // The full response is shown as indented JSON, whatever fields it has.
             OutputBox.Text = JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true });
             ClearMessage();

@@ -453,7 +453,7 @@ public static class CommunityPackageInstaller
             if(package.Records.TryGetValue("blocks/block_links.jsonl",out var links)) foreach(var link in links){
                 var type=ReadString(link,"type","").ToLowerInvariant(); 
                 // Only dependency-like link types are used; rows with other types are skipped.
-                if((type=="dependency"||type=="depends_on"||type=="requires"||type=="prerequisite")){
+                if(type=="dependency"||type=="depends_on"||type=="requires"||type=="prerequisite"){
                     var source=ReadString(link,"source_block_id",ReadString(link,"source",ReadString(link,"from"))); var target=ReadString(link,"target_block_id",ReadString(link,"target",ReadString(link,"to")));
                     // Example: {"type":"requires","from":"a","to":"b"} adds b to block a's
                     // dependencies.

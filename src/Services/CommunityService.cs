@@ -486,10 +486,9 @@ public sealed partial class CommunityService : IDisposable
             {
                 try
                 {
-                    const string bucketForCleanup = "community-staging";
                     // Removal is a DELETE on the bucket that names the object path in a prefixes
                     // list.
-                    using var cleanupRequest = new HttpRequestMessage(HttpMethod.Delete, new Uri(BaseUri, $"storage/v1/object/{bucketForCleanup}"));
+                    using var cleanupRequest = new HttpRequestMessage(HttpMethod.Delete, new Uri(BaseUri, $"storage/v1/object/{bucket}"));
                     cleanupRequest.Headers.TryAddWithoutValidation("apikey", PublishableKey);
                     cleanupRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken!);
                     cleanupRequest.Content = new StringContent(

@@ -137,7 +137,7 @@ public static class CommunityWorkspaceExporter
             prepared.Add(item with { Record = disabled });
         }
         var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-        var categories = new[] { ("knowledge", "knowledge/knowledge.jsonl", "Knowledge"), ("flow", "flows/flows.jsonl", "Flows"), ("block", "blocks/blocks.jsonl", "Blocks"), ("script", "scripts/scripts.jsonl", "Scripts"), ("play", "plays/plays.jsonl", "Plays") };
+        var categories = new (string Kind, string Path, string Label)[] { ("knowledge", "knowledge/knowledge.jsonl", "Knowledge"), ("flow", "flows/flows.jsonl", "Flows"), ("block", "blocks/blocks.jsonl", "Blocks"), ("script", "scripts/scripts.jsonl", "Scripts"), ("play", "plays/plays.jsonl", "Plays") };
         foreach ((string kind, string path, string label) in categories)
         {
             // Rows keep the caller's selection order inside each file, while the files themselves
@@ -161,7 +161,7 @@ public static class CommunityWorkspaceExporter
         if (files.Count == 0) throw new InvalidOperationException("The selection does not contain supported workspace records.");
         // Produces one line per category that has items, in category order, for example "- Flows:
         // 3 selected item(s)".
-        string counts = string.Join("\n", categories.Select(c => (c.Item3, prepared.Count(x => x.Kind == c.Item1))).Where(x => x.Item2 > 0).Select(x => $"- {x.Item1}: {x.Item2} selected item(s)"));
+        string counts = string.Join("\n", categories.Select(c => (c.Label, Count: prepared.Count(x => x.Kind == c.Kind))).Where(x => x.Count > 0).Select(x => $"- {x.Label}: {x.Count} selected item(s)"));
         string readme = $"# {cleanTitle}\n\n{(cleanDescription.Length == 0 ? "Shared from the ZenbeRa workspace." : cleanDescription)}\n\n## Included workspace items\n{counts}\n\n## Safety\nThis package was generated from items explicitly selected by the uploader. Scripts and Plays are shared as text/data only and are never executed during upload, validation, review, or publication. Review all content before making it public.\n";
         files["README.md"] = Encoding.UTF8.GetBytes(readme);
         // The hashes are taken before manifest.json is added, so the manifest lists the data files

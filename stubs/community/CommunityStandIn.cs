@@ -404,8 +404,8 @@ public sealed class CommunityStandIn : HttpMessageHandler
             if (!hashes.TryGetValue(path, out var actual) || !string.Equals(actual, Text(file, "sha256"), StringComparison.OrdinalIgnoreCase))
                 return Reject(upload, "Manifest checksum failed for " + path + ".");
         }
-        var kinds = new[] { ("knowledge/", "knowledge"), ("flows/", "flow"), ("blocks/", "block"), ("scripts/", "script"), ("plays/", "play") };
-        upload["artifact_type"] = kinds.FirstOrDefault(kind => hashes.Keys.Any(path => path.StartsWith(kind.Item1, StringComparison.Ordinal))).Item2 ?? "knowledge";
+        var kinds = new (string Folder, string Type)[] { ("knowledge/", "knowledge"), ("flows/", "flow"), ("blocks/", "block"), ("scripts/", "script"), ("plays/", "play") };
+        upload["artifact_type"] = kinds.FirstOrDefault(kind => hashes.Keys.Any(path => path.StartsWith(kind.Folder, StringComparison.Ordinal))).Type ?? "knowledge";
         upload["status"] = "validated";
         upload["sha256"] = Convert.ToHexString(SHA256.HashData(_objects["community-staging/" + Text(upload, "storage_path")])).ToLowerInvariant();
         upload["discovered_files"] = files;
