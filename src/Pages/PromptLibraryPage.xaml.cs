@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -9,8 +10,7 @@ using ZenbeRa.Windows.Services;
 
 namespace ZenbeRa.Windows.Pages
 {
-    public sealed partial class PromptLibraryPage : 
-        global::Microsoft.UI.Xaml.Controls.Page
+    public sealed partial class PromptLibraryPage : Page
     {
         private bool _loadingSelection;
 
@@ -19,10 +19,10 @@ namespace ZenbeRa.Windows.Pages
         // True while the prompt file exists but could not be read, so a save cannot overwrite it.
         private bool _loadFailed;
 
-        private readonly global::System.Collections.ObjectModel.ObservableCollection<global::ZenbeRa.Windows.Models.PromptItemViewModel> _prompts = new();
+        private readonly ObservableCollection<PromptItemViewModel> _prompts = new();
 
-        private readonly string _filePath = global::System.IO.Path.Combine(
-            global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData),
+        private readonly string _filePath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "RagTerminal", "prompt-library.json");
 
 

@@ -1,17 +1,20 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using ZenbeRa.Windows.Models;
 using ZenbeRa.Windows.Services;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 
 namespace ZenbeRa.Windows.Pages
 {
-    public sealed partial class SearchPage : global::Microsoft.UI.Xaml.Controls.Page
+    public sealed partial class SearchPage : Page
     {
         private bool _searched;
         private int _searchGeneration;
-        private readonly global::System.Collections.ObjectModel.ObservableCollection<ZenbeRa.Windows.Models.SearchResultViewModel> _results = [];
-        private global::ZenbeRa.Windows.Services.ApiClient? _client = App.Backend.Client;
+        private readonly ObservableCollection<SearchResultViewModel> _results = [];
+        private ApiClient? _client = App.Backend.Client;
 
         public SearchPage()
         {
