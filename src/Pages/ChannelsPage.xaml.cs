@@ -2,8 +2,8 @@
  * Builds one card per messaging channel and keeps each card matched to the backend's "channels"
  * report, which is fetched on load and on every timer tick. RefreshAsync (polling) and ActAsync
  * (button and checkbox posts) both pass the returned JSON to ApplyAsync. ApplyAsync updates each
- * card's state, status text, first-time settings and QR image, and Controls then works out what
- * can be clicked. Three flags are shared state: _busy blocks overlapping posts, _refreshing blocks
+ * card's state, status text, first-time settings and QR image, and UpdateControls then works out
+ * what can be clicked. Three flags are shared state: _busy blocks overlapping posts, _refreshing blocks
  * overlapping polls, and _permissionsLoading stops a checkbox update made by code from posting
  * back.
  */
@@ -106,7 +106,7 @@ public sealed partial class ChannelsPage : Microsoft.UI.Xaml.Controls.Page
         { if (await ActAsync("telegram/password", new JsonObject { ["password"] = card.Password.Password })) card.Password.Password = ""; };
         // Runs once the card exists, so its buttons start disabled until the first report marks it
         // Initialized.
-        Controls();
+        UpdateControls();
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ public sealed partial class ChannelsPage : Microsoft.UI.Xaml.Controls.Page
     /// state decides: "qr" counts as active, so Setup, Connect and the inputs are locked while
     /// Disconnect and Unlink stay usable. "disconnected" unlocks Connect but disables Disconnect.
     /// </summary>
-    private void Controls()
+    private void UpdateControls()
     {
         SendPermission.IsEnabled = !_busy && App.Backend.Client is not null;
         foreach (var card in _cards.Values)
@@ -184,14 +184,14 @@ public sealed partial class ChannelsPage : Microsoft.UI.Xaml.Controls.Page
                     }
                 }
             }
-        Controls();
+        UpdateControls();
     }
 
     private async Task RefreshAsync()
     {
         // A tick that arrives while a fetch is still awaiting is dropped, not queued.
         if (_refreshing) return;
-        if (App.Backend.Client is not { } client) { ErrorText.Text = "Start the backend to manage Channels."; Controls(); return; }
+        if (App.Backend.Client is not { } client) { ErrorText.Text = "Start the backend to manage Channels."; UpdateControls(); return; }
         _refreshing = true;
         try
         {
@@ -216,10 +216,10 @@ public sealed partial class ChannelsPage : Microsoft.UI.Xaml.Controls.Page
         if (_busy || App.Backend.Client is not { } client) return false;
         // Setting _busy and locking the controls before the await stops a second click from
         // starting a parallel post.
-        _busy = true; ErrorText.Text = ""; Controls();
+        _busy = true; ErrorText.Text = ""; UpdateControls();
         try { var result = await client.PostAsync("channels/" + path, body); if (IsLoaded && ReferenceEquals(App.Backend.Client, client)) await ApplyAsync(result); return true; }
         catch (Exception ex) { if (IsLoaded) ErrorText.Text = ex.Message; return false; }
-        finally { _busy = false; Controls(); }
+        finally { _busy = false; UpdateControls(); }
     }
     private async void Permission_Changed(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
