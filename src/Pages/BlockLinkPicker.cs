@@ -85,7 +85,6 @@ internal sealed class BlockLinkPicker
         _selected.Children.Clear();
         foreach (var id in _ids)
         {
-            var selectedId = id;
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             row.Children.Add(new TextBlock
             {
@@ -97,7 +96,7 @@ internal sealed class BlockLinkPicker
             var remove = new Button { Content = "Remove" };
             remove.Click += async (_, _) =>
             {
-                _ids.Remove(selectedId);
+                _ids.Remove(id);
                 await RefreshAsync();
             };
             row.Children.Add(remove);
