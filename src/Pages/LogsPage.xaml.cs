@@ -475,7 +475,7 @@ public sealed partial class LogsPage : Page
     /// <summary>
     /// Copies the shown run's raw record to the clipboard and reports the result in the info bar.
     /// </summary>
-    private async void CopyRaw_Click(object sender, RoutedEventArgs e)
+    private void CopyRaw_Click(object sender, RoutedEventArgs e)
     {
         // A blank value means nothing is selected, or the pane was just reset.
         if (string.IsNullOrWhiteSpace(_selectedRawJson))
@@ -494,7 +494,6 @@ public sealed partial class LogsPage : Page
         {
             ShowMessage("Could not copy to clipboard: " + ex.Message);
         }
-        await System.Threading.Tasks.Task.CompletedTask;
     }
 
     /// <summary>

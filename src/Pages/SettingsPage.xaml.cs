@@ -292,7 +292,7 @@ public sealed partial class SettingsPage : Page
                     // ["--stdio"]. McpRuntimeServers guarantees a nonblank command, so parts[0]
                     // exists.
                     var parts = Regex.Matches(server["command"]!.ToString(), "\"[^\"]*\"|'[^']*'|\\S+").Select(m => m.Value.Trim('"', '\'')).ToArray();
-                    config["command"] = parts[0]; config["args"] = new JsonArray(parts.Skip(1).Select(p => (JsonNode)JsonValue.Create(p)!).ToArray());
+                    config["command"] = parts[0]; config["args"] = new JsonArray(parts.Skip(1).Select(p => JsonValue.Create(p)).ToArray());
                     // Prefers "cwd", then workingDirectory, then working_directory; a blank
                     // directory is left out of the output.
                     var directory = server["cwd"]?.ToString() ?? server["workingDirectory"]?.ToString() ?? server["working_directory"]?.ToString();
