@@ -3,9 +3,9 @@
  * report, which is fetched on load and on every timer tick. RefreshAsync (polling) and ActAsync
  * (button and checkbox posts) both pass the returned JSON to ApplyAsync. ApplyAsync updates each
  * card's state, status text, first-time settings and QR image, and UpdateControls then works out
- * what can be clicked. Three flags are shared state: _busy blocks overlapping posts, _refreshing blocks
- * overlapping polls, and _permissionsLoading stops a checkbox update made by code from posting
- * back.
+ * what can be clicked. Three flags are shared state: _busy blocks overlapping posts, _refreshing
+ * blocks overlapping polls, and _permissionsLoading stops a checkbox update made by code from
+ * posting back.
  */
 namespace ZenbeRa.Windows.Pages;
 
